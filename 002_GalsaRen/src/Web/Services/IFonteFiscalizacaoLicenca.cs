@@ -1,0 +1,11 @@
+/*
+ * Licence check contract that returns a ConsultaFiscalizacao and takes a revalidar flag on each
+ * call.
+ */
+using GalsaRen.Campos;
+
+namespace GalsaRen.Web.Services;
+public interface IFonteFiscalizacaoLicenca
+{
+    Task<ConsultaFiscalizacao> ConsultarAsync(bool revalidar, CancellationToken t);
+}
