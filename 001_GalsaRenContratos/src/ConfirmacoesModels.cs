@@ -5,7 +5,7 @@
 using System.Collections.ObjectModel;using System.Text.RegularExpressions;
 
 namespace GalsaRen.Contratos;
-public enum PlanoConfirmacoes{Essencial=0,Profissional=1}
+public enum PlanoConfirmacoes{Essencial=0,Profissional=1,Nenhum=2}
 public enum EstadoUnidade{Reservada=0,Consumida=1,Liberada=2}
 public enum EstadoConfirmacao{AguardandoEnvio=0,Enviada=1,Confirmada=2,Recusada=3,Falha=4}
 

@@ -25,11 +25,11 @@ public sealed class ControleDocumentosLegais(AppDbContext db, ICatalogoDocumento
  public IReadOnlyList<DocumentoLegal> Atuais(){ if(!Ativo)return Array.Empty<DocumentoLegal>(); var atual=new Dictionary<string,DocumentoLegal>(); foreach(var d in aux.Historico){ if(!d.Teste&&(!d.Aprovado||d.Conteudo.Contains("NÃO PUBLICAR",StringComparison.OrdinalIgnoreCase)||d.Conteudo.Contains("NAO PUBLICAR",StringComparison.OrdinalIgnoreCase)))throw new InvalidOperationException("Rascunhos ou documentos sem aprovacao nao podem ser ativados.");
  if(d.Id is not ("TERMOS" or "PRIVACIDADE")||string.IsNullOrWhiteSpace(d.Versao)||d.Versao.Length>80||string.IsNullOrWhiteSpace(d.Conteudo)||string.IsNullOrWhiteSpace(d.Titulo))throw new InvalidOperationException("Catalogo legal invalido.");
  if(aux.Historico.Count(x=>x.Id==d.Id&&x.Versao==d.Versao)!=1)throw new InvalidOperationException("Versao legal repetida.");
- // With Nenhuma, VersaoMaterial must equal Versao. Any other value must be Editorial and must keep
- // the VersaoMaterial of an earlier entry for that Id. For example, TERMOS 1.0 (Nenhuma, material
+ // With Material, VersaoMaterial must equal Versao. Any other value must be Editorial and must keep
+ // the VersaoMaterial of an earlier entry for that Id. For example, TERMOS 1.0 (Material, material
  // 1.0) followed by 1.1 (Editorial, material 1.0) passes, and users who accepted 1.0 owe nothing
  // new.
- if(d.Alteracao==NaturezaAlteracaoLegal.Nenhuma?d.VersaoMaterial!=d.Versao:d.Alteracao!=NaturezaAlteracaoLegal.Editorial||!atual.TryGetValue(d.Id,out var anteriorClassificacao)||anteriorClassificacao.VersaoMaterial!=d.VersaoMaterial)throw new InvalidOperationException("Classifique explicitamente a alteracao material ou editorial.");
+ if(d.Alteracao==NaturezaAlteracaoLegal.Material?d.VersaoMaterial!=d.Versao:d.Alteracao!=NaturezaAlteracaoLegal.Editorial||!atual.TryGetValue(d.Id,out var anteriorClassificacao)||anteriorClassificacao.VersaoMaterial!=d.VersaoMaterial)throw new InvalidOperationException("Classifique explicitamente a alteracao material ou editorial.");
  atual[d.Id]=d;}
  // Exactly TERMOS and PRIVACIDADE must be present, and the whole history must be either all test
  // entries or all real ones.

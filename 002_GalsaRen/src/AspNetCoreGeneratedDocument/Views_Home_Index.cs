@@ -7,6 +7,7 @@
  * licence with a blank holder name is revalidated and reloaded before any block that shows it is
  * written.
  */
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), @"mvc.1.0.view", @"/Views/Home/Index.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using System;
@@ -33,7 +34,6 @@ using GalsaRen.Web.Models;
 #nullable disable
 #nullable restore
 #line 2 "/Users/usuario/Eu, Psi/EuPsiusoreal.Web/Views/Home/Index.cshtml"
-using GalsaRen.Web.Financeiro;
 
 #line default
 #line hidden
@@ -116,7 +116,7 @@ using GalsaRen.Web.Financeiro;
     // and an absolute path stays unchanged.
     var caminhoBanco = origemBanco == ":memory:" || origemBanco.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
         ? origemBanco
-        : Path.GetFullPath(origemBanco, Ambiente.ContentRootPath);
+        : System.IO.Path.GetFullPath(origemBanco, Ambiente.ContentRootPath);
     // The licence is read here and may be null when none is stored. Every later use guards against
     // null, the trial banner through null-conditional access.
     var licencaInicial = await ServicoLicencas.ObterAsync();
@@ -336,7 +336,7 @@ using GalsaRen.Web.Financeiro;
             WriteLiteral("        <details class=\"informacoes-ambiente\">\r\n            <summary>Informações da instalação <span>");
 #nullable restore
 #line 87 "/Users/usuario/Eu, Psi/EuPsiusoreal.Web/Views/Home/Index.cshtml"
-                                               Write(Path.GetFileName(caminhoBanco));
+                                               Write(System.IO.Path.GetFileName(caminhoBanco));
 
 #line default
 #line hidden

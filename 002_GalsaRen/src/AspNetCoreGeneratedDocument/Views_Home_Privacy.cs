@@ -2,6 +2,7 @@
  * Renders a fixed privacy page with no data access: it stores the page title in ViewData, writes
  * it back inside an h1 heading and adds a single placeholder paragraph.
  */
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Home_Privacy), @"mvc.1.0.view", @"/Views/Home/Privacy.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using System.Threading.Tasks;

@@ -81,6 +81,42 @@ public partial class CalendarioController
         return await Salvar(id, dia, "Livre", null, null, inicio, alcance, dia);
     }
 
+    /// <summary>
+    /// Runs the save through the confirmations service, which protects pending confirmations of
+    /// the slot (or, for a new slot, of the agenda). A refusal of the agenda rules shows its own
+    /// message; a failure to protect the confirmations shows a retry message. Both return false.
+    /// </summary>
+    private async Task<bool> SalvarProtegidoAsync(int id, Func<Task> salvar)
+    {
+        try
+        {
+            if (_confirmacoes is null)
+            {
+                await salvar();
+                return true;
+            }
+            var aviso = await _confirmacoes.AlterarAsync(
+                id > 0 ? [id] : [], salvar, HttpContext.RequestAborted, protegerCriacao: id == 0);
+            if (aviso != null)
+                TempData["Aviso"] = aviso;
+            return true;
+        }
+        catch (AgendaHistoricaException ex)
+        {
+            TempData["Erro"] = ex.Message;
+            return false;
+        }
+        catch (Exception ex) when (
+            ex is HttpRequestException
+            or OperationCanceledException
+            or InvalidOperationException)
+        {
+            TempData["Erro"] =
+                "Nao foi possivel proteger as confirmacoes pendentes. Verifique a conexao e tente novamente antes de alterar a agenda.";
+            return false;
+        }
+    }
+
     private async Task AtualizarResumoSeguroAsync()
     {
         // Does nothing when confirmations are not configured. The listed errors become a warning

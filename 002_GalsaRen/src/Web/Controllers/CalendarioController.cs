@@ -172,7 +172,7 @@ public partial class CalendarioController(
             // In simulated mode pending requests are processed at once, so their outcome is
             // visible on the next page load.
             if (_confirmacoes.Central is CentralConfirmacoesSimulada simulada)
-                await simulada.EnviarPendentesSimuladosAsync(cancellationToken: HttpContext.RequestAborted);
+                await simulada.EnviarPendentesSimuladosAsync(t: HttpContext.RequestAborted);
             // Zero in all three counts means no eligible session. The simulated wording is written
             // first and is replaced below when the central is HTTP.
             TempData["Sucesso"] = resultado.Criadas + resultado.Duplicadas + resultado.SemFranquia == 0

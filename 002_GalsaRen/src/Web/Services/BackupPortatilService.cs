@@ -105,7 +105,7 @@ public sealed class BackupPortatilService : IExecutorBackupEncerramento, IAtivac
             // the same control id.
             var controle = new Guid(SHA256.HashData(chave).AsSpan(..16));
             var resultado = new MotorBackupPortatil(new(Banco, Pasta, controle),
-                new(chave, impressao)).Executar();
+                new ProtecaoBackupPortatil(chave, impressao)).Executar();
             // Engine states are mapped: Criado becomes Concluido, CriadoComAvisoRotacao becomes
             // Concluido with a rotation warning, both no-change states become SemAlteracoes, and
             // any other state passes through with the engine's message.

@@ -2,7 +2,6 @@
  * Licence check contract that returns a ConsultaFiscalizacao and takes a revalidar flag on each
  * call.
  */
-using GalsaRen.Campos;
 
 namespace GalsaRen.Web.Services;
 public interface IFonteFiscalizacaoLicenca

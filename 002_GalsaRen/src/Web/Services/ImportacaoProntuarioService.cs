@@ -166,4 +166,61 @@ public sealed class ImportacaoProntuarioService(AppDbContext db, IDataProtection
             if (existentes.Contains(numeros[i])) v.Linhas[i].Aviso += " Número já cadastrado para este paciente.";
         }
     }
+
+    /// <summary>
+    /// Opens a preview token issued by Preparar. A tampered token, one sealed for another purpose
+    /// or one issued to another user is refused with the same message.
+    /// </summary>
+    public DocumentoImportacao Abrir(string token, string usuario)
+    {
+        try
+        {
+            var d = JsonSerializer.Deserialize<DocumentoImportacao>(protector.Unprotect(token ?? ""));
+            if (d is not null && !string.IsNullOrEmpty(usuario) && d.UsuarioId == usuario) return d;
+        }
+        catch (Exception exc) when (exc is CryptographicException or JsonException) { }
+        throw new ImportacaoRevisaoException("A prévia expirou ou não pertence a esta sessão. Reabra o documento; nenhuma sessão foi importada.");
+    }
+
+    /// <summary>
+    /// Writes one evolution per reviewed row and the import record in one transaction. Every row
+    /// needs a free, unique positive number and a valid date, estimated dates only when
+    /// confirmed. Confirming the same preview again with the same rows returns the stored result;
+    /// with other rows it is refused.
+    /// </summary>
+    public async Task<IReadOnlyList<SessaoImportadaResultado>> ConfirmarAsync(GalsaRen.Web.Models.PreviaImportacaoProntuario v, string usuario, bool revisado)
+    {
+        if (!revisado) throw new ImportacaoRevisaoException("Revise todas as sessões antes de importar.");
+        var d = Abrir(v.Token, usuario);
+        await ConflitosAsync(v, d);
+        var hashEntrada = Hash(JsonSerializer.Serialize(new { versao = 1, d.Id, linhas = v.Linhas.Select(l => new { l.Numero, l.Data, l.Estimada, l.ConfirmarEstimativa }) }));
+        await using var tx = await NumeracaoIndividualSessoesService.IniciarAsync(db);
+        var anterior = await db.ImportacoesProntuario.AsNoTracking().SingleOrDefaultAsync(x => x.Id == d.Id);
+        if (anterior is not null)
+        {
+            if (anterior.HashEntrada != hashEntrada || anterior.UsuarioId != usuario)
+                throw new ImportacaoRevisaoException("Esta prévia já foi importada com outros dados. Nenhuma nova sessão foi gravada.");
+            return JsonSerializer.Deserialize<List<SessaoImportadaResultado>>(anterior.ResultadoJson)!;
+        }
+        if (await db.Pacientes.FindAsync(d.PacienteId) is null) throw new InvalidOperationException("O paciente selecionado não existe mais; nenhuma sessão foi importada.");
+        await NumeracaoIndividualSessoesService.VerificarPacienteAsync(db, d.PacienteId);
+        var linhas = new List<(EvolucaoProntuario Evolucao, string Origem)>();
+        foreach (var l in v.Linhas)
+        {
+            if (l.Aviso.Contains("Número")) throw new ImportacaoRevisaoException($"Sessão {l.Numero}: corrija a numeração antes de importar.");
+            if (!DataValida(l.Data, out var data)) throw new ImportacaoRevisaoException($"Sessão {l.Numero}: {DatasClinicas.Mensagem}");
+            if (l.Estimada && !l.ConfirmarEstimativa) throw new ImportacaoRevisaoException($"Sessão {l.Numero}: confirme a data estimada.");
+            var conteudo = l.Conteudo.Trim();
+            if (conteudo.Length == 0) throw new ImportacaoRevisaoException($"Sessão {l.Numero}: o bloco está vazio.");
+            var evolucao = new EvolucaoProntuario { PacienteId = d.PacienteId, NumeroSessao = int.Parse(l.Numero, CultureInfo.InvariantCulture), DataHora = data, Evolucao = conteudo, CriadoEm = DateTime.Now };
+            db.EvolucoesProntuario.Add(evolucao);
+            linhas.Add((evolucao, l.Origem));
+        }
+        await db.SaveChangesAsync();
+        var resultado = linhas.Select(x => new SessaoImportadaResultado(x.Evolucao.Id, x.Evolucao.NumeroSessao, x.Evolucao.DataHora, x.Origem)).ToList();
+        db.ImportacoesProntuario.Add(new ImportacaoProntuario { Id = d.Id, UsuarioId = usuario, PacienteId = d.PacienteId, HashDocumento = d.HashDocumento, HashEntrada = hashEntrada, ResultadoJson = JsonSerializer.Serialize(resultado), ConcluidaEmUtc = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        await tx.CommitAsync();
+        return resultado;
+    }
 }

@@ -7,6 +7,7 @@
  * lapse. Trial, activation and validation stamp UltimaTentativaValidacao before contacting the
  * server, and PodeUsarAsync reads that stamp to limit how often it retries.
  */
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;

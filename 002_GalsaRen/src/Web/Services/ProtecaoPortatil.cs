@@ -6,7 +6,6 @@
  * table's column names and row digests. Every piece enters the hash with a length prefix, and
  * tables and row digests are sorted, so the result depends on content rather than storage order.
  */
-using GalsaRen.Campos;
 using Microsoft.Data.Sqlite;
 using System.Text;
 

@@ -84,7 +84,7 @@ public static class ApresentacaoComercialF104
     /// difference, validity and message change.
     /// </summary>
     public static ApresentacaoF104 ComUpgrade(ApresentacaoF104 modelo, CotacaoUpgrade cotacao)
-        => cotacao.Resultado.Situacao != SituacaoUpgrade.Ok ||
+        => cotacao.Resultado.Situacao != SituacaoUpgrade.Calculado ||
            cotacao.Resultado.TotalCentavos is not > 0
             ? modelo with { Upgrade = true, DiferencaUpgradeCentavos = null,
                 Estado = EstadoApresentacaoF104.Revisao,

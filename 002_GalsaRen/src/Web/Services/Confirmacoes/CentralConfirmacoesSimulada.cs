@@ -41,10 +41,10 @@ private static ConfirmacaoSessaoDto Dto(SolicitacaoConfirmacao x)=>new(x.Id,x.Ag
 private void Evento(SolicitacaoConfirmacao x,string? origem=null){db.Eventos.Add(new EventoConfirmacao{Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,OrigemId=origem,Conteudo=JsonSerializer.Serialize(Dto(x))});}
 
 public async Task AplicarPagamentoConfirmadoSimuladoAsync(string pagamento,PlanoConfirmacoes plano,int valor,DateTime confirmadoUtc,DateTime validoAteUtc,CancellationToken t=default){
- // The price must match the plan: 4990 cents for Mensal and 3990 for any other defined plan. Both
+ // The price must match the plan: 4990 cents for Profissional and 3990 for any other defined plan. Both
  // instants must be UTC, confirmation cannot be in the future, and validity must end strictly
  // after confirmation.
- if(!Enum.IsDefined(plano)||string.IsNullOrWhiteSpace(pagamento)||confirmadoUtc.Kind!=DateTimeKind.Utc||validoAteUtc.Kind!=DateTimeKind.Utc||confirmadoUtc>relogio.GetUtcNow().UtcDateTime||validoAteUtc<=confirmadoUtc||valor!=(plano==PlanoConfirmacoes.Mensal?4990:3990))throw new InvalidOperationException("Pagamento simulado invalido.");
+ if(!Enum.IsDefined(plano)||string.IsNullOrWhiteSpace(pagamento)||confirmadoUtc.Kind!=DateTimeKind.Utc||validoAteUtc.Kind!=DateTimeKind.Utc||confirmadoUtc>relogio.GetUtcNow().UtcDateTime||validoAteUtc<=confirmadoUtc||valor!=(plano==PlanoConfirmacoes.Profissional?4990:3990))throw new InvalidOperationException("Pagamento simulado invalido.");
  await Trava.WaitAsync(t);
  // The lookup by PagamentoId spans all licences, which makes replays idempotent: identical data
  // returns without writing, while any differing field throws.
@@ -55,8 +55,8 @@ public async Task AplicarPagamentoConfirmadoSimuladoAsync(string pagamento,Plano
    // whole licence, across every installation, that have no Falha note are failed and their unit
    // released. Requests carrying the uncertain-result note keep their reservation.
    if(anterior==null||confirmadoUtc>=anterior.ConfirmadoUtc){
-    foreach(var x in await db.Solicitacoes.Where(x=>x.Licenca==escopo.Licenca&&x.Estado==EstadoConfirmacao.Pendente&&x.Falha==null).ToListAsync(t)){
-     x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Disponivel;x.Falha="Ciclo substituido antes do envio.";db.Eventos.Add(new EventoConfirmacao{Licenca=x.Licenca,Instalacao=x.Instalacao,Conteudo=JsonSerializer.Serialize(Dto(x))});
+    foreach(var x in await db.Solicitacoes.Where(x=>x.Licenca==escopo.Licenca&&x.Estado==EstadoConfirmacao.AguardandoEnvio&&x.Falha==null).ToListAsync(t)){
+     x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="Ciclo substituido antes do envio.";db.Eventos.Add(new EventoConfirmacao{Licenca=x.Licenca,Instalacao=x.Instalacao,Conteudo=JsonSerializer.Serialize(Dto(x))});
     }
    }
   }
@@ -67,7 +67,7 @@ public async Task AplicarPagamentoConfirmadoSimuladoAsync(string pagamento,Plano
 /// Units are counted across both requests and reports of that cycle. For example, a 220 limit with
 /// 200 consumed and 15 reserved leaves 5 available, and the result never goes below 0.
 /// </summary>
-public async Task<FranquiaConfirmacoesDto>FranquiaAsync(CancellationToken t=default){var ciclo=await Ciclo(t);var limite=ciclo?.Plano==PlanoConfirmacoes.Mensal&&ciclo.ValidoAteUtc>relogio.GetUtcNow().UtcDateTime?220:0;var usadas=ciclo==null?0:await db.Solicitacoes.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Consumida,t)+await db.Relatorios.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Consumida,t);var reservadas=ciclo==null?0:await db.Solicitacoes.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Reservada,t)+await db.Relatorios.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Reservada,t);return new(ciclo?.Plano??PlanoConfirmacoes.Nenhum,ciclo?.PagamentoId,limite,usadas,Math.Max(0,limite-usadas-reservadas),reservadas);}
+public async Task<FranquiaConfirmacoesDto>FranquiaAsync(CancellationToken t=default){var ciclo=await Ciclo(t);var limite=ciclo?.Plano==PlanoConfirmacoes.Profissional&&ciclo.ValidoAteUtc>relogio.GetUtcNow().UtcDateTime?220:0;var usadas=ciclo==null?0:await db.Solicitacoes.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Consumida,t)+await db.Relatorios.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Consumida,t);var reservadas=ciclo==null?0:await db.Solicitacoes.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Reservada,t)+await db.Relatorios.CountAsync(x=>x.CicloId==ciclo.Id&&x.Unidade==EstadoUnidade.Reservada,t);return new(ciclo?.Plano??PlanoConfirmacoes.Nenhum,ciclo?.PagamentoId,limite,usadas,Math.Max(0,limite-usadas-reservadas),reservadas);}
 /// <summary>
 /// Each occurrence must be on the hour, with positive ids and an 8 to 15 digit phone not starting
 /// with 0, and a call may carry at most 1000.
@@ -82,7 +82,7 @@ public async Task<ResultadoLoteConfirmacoes>SolicitarAsync(PedidoConfirmacoes pe
  foreach(var m in pedido.Ocorrencias.OrderBy(x=>x.DataHora).ThenBy(x=>x.AgendamentoId)){
   if(!vistas.Add((m.AgendamentoId,m.PacienteId,m.DataHora)))duplicadas++;
   else if(c==null||novas>=franquia.Disponiveis)sem++;
-  else{var n=new SolicitacaoConfirmacao{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,CicloId=c.Id,AgendamentoId=m.AgendamentoId,PacienteId=m.PacienteId,DataHora=m.DataHora,TelefoneProtegido=telefone.Protect(m.Telefone),Estado=EstadoConfirmacao.Pendente};db.Solicitacoes.Add(n);Evento(n);novas++;}
+  else{var n=new SolicitacaoConfirmacao{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,CicloId=c.Id,AgendamentoId=m.AgendamentoId,PacienteId=m.PacienteId,DataHora=m.DataHora,TelefoneProtegido=telefone.Protect(m.Telefone),Estado=EstadoConfirmacao.AguardandoEnvio};db.Solicitacoes.Add(n);Evento(n);novas++;}
  }
  await db.SaveChangesAsync(t);await tx.CommitAsync(t);return new(novas,duplicadas,sem);}finally{Trava.Release();}
 }
@@ -118,13 +118,13 @@ public async Task ProcessarRelatorios23h59Async(ResultadoTransporteSimulado tran
    if(existente?.Unidade==EstadoUnidade.Consumida)continue;
    // A new or previously rejected report needs a cycle with a free unit, and then reserves one
    // against the current cycle.
-   if(existente==null||existente.Unidade==EstadoUnidade.Disponivel){
+   if(existente==null||existente.Unidade==EstadoUnidade.Liberada){
     if(c==null||franquia.Disponiveis==0)continue;
     if(existente==null){
      existente=new RelatorioConfirmacoes{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,DataReferencia=data};
      db.Relatorios.Add(existente);
     }
-    existente.CicloId=c.Id;existente.Unidade=EstadoUnidade.Reservada;existente.Estado=EstadoConfirmacao.Pendente;existente.TelefoneProtegido=telefone.Protect(escopo.TelefoneProfissional);
+    existente.CicloId=c.Id;existente.Unidade=EstadoUnidade.Reservada;existente.Estado=EstadoConfirmacao.AguardandoEnvio;existente.TelefoneProtegido=telefone.Protect(escopo.TelefoneProfissional);
    }
    // A reservation whose cycle is no longer current, or has expired, waits unless a receipt shows
    // it was already sent. In that case the send is reconciled below.
@@ -139,7 +139,7 @@ public async Task ProcessarRelatorios23h59Async(ResultadoTransporteSimulado tran
      var estado=m.FirstOrDefault(x=>x.Instalacao==snapshot.Instalacao&&x.AgendamentoId==o.AgendamentoId&&x.PacienteId==o.PacienteId&&x.DataHora==o.DataHora)?.Estado;
      // Anything not confirmed or cancelled counts as pending, including occurrences that have no
      // request.
-     if(estado==EstadoConfirmacao.Confirmada)conf++;else if(estado==EstadoConfirmacao.Cancelada)canc++;else pend++;
+     if(estado==EstadoConfirmacao.Confirmada)conf++;else if(estado==EstadoConfirmacao.Recusada)canc++;else pend++;
     }
    }
    // Once a receipt exists, the stored summary is kept, so a reconciled send still reports what
@@ -152,7 +152,7 @@ public async Task ProcessarRelatorios23h59Async(ResultadoTransporteSimulado tran
    // An uncertain result leaves the report reserved and pending, so the next run retries or
    // reconciles it.
    if(resultado.Confirmada){existente.Unidade=EstadoUnidade.Consumida;existente.Estado=EstadoConfirmacao.Enviada;existente.MensagemId=resultado.MensagemId;}
-   else if(resultado.RejeitadaSemEnvio){existente.Unidade=EstadoUnidade.Disponivel;existente.Estado=EstadoConfirmacao.Falha;}
+   else if(resultado.RejeitadaSemEnvio){existente.Unidade=EstadoUnidade.Liberada;existente.Estado=EstadoConfirmacao.Falha;}
   }
   await db.SaveChangesAsync(t);await tx.CommitAsync(t);
  }finally{Trava.Release();}
@@ -180,7 +180,7 @@ private async Task<(bool Confirmada,bool RejeitadaSemEnvio,string? MensagemId)>T
 /// </summary>
 public async Task EnviarPendentesSimuladosAsync(bool falhar=false,CancellationToken t=default)=>await EnviarComTransporteSimuladoAsync(falhar?ResultadoTransporteSimulado.Falha:ResultadoTransporteSimulado.Confirmado,t);
 public async Task EnviarComTransporteSimuladoAsync(ResultadoTransporteSimulado resultado,CancellationToken t=default){await Trava.WaitAsync(t);try{await using var tx=await db.Database.BeginTransactionAsync(t);
- var ciclo=await Ciclo(t);var pendentes=await Minhas.Where(x=>x.Estado==EstadoConfirmacao.Pendente).ToListAsync(t);
+ var ciclo=await Ciclo(t);var pendentes=await Minhas.Where(x=>x.Estado==EstadoConfirmacao.AguardandoEnvio).ToListAsync(t);
  foreach(var x in pendentes){
   var r=await db.Recibos.FindAsync(new object?[]{x.Id},t);
   // A request that already holds the uncertain note keeps its reservation even after its cycle
@@ -189,15 +189,25 @@ public async Task EnviarComTransporteSimuladoAsync(ResultadoTransporteSimulado r
   // Without a receipt, a request from a non-current or expired cycle fails and frees its unit.
   // With a receipt, it is marked sent regardless of cycle.
   if(r==null&&(ciclo==null||ciclo.Id!=x.CicloId||ciclo.ValidoAteUtc<=relogio.GetUtcNow().UtcDateTime))
-  {x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Disponivel;x.Falha="Ciclo expirado ou substituido.";Evento(x);continue;}
+  {x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="Ciclo expirado ou substituido.";Evento(x);continue;}
   // An uncertain result keeps Pendente and the reservation but sets the Falha note, which excludes
   // the request from cycle replacement in AplicarPagamentoConfirmadoSimuladoAsync.
   var resultadoEnvio=await TransporteSimuladoAsync(x.Id,resultado,t);
   if(resultadoEnvio.Confirmada){x.Estado=EstadoConfirmacao.Enviada;x.Unidade=EstadoUnidade.Consumida;x.MensagemId=resultadoEnvio.MensagemId;x.Falha=null;}
-  else if(resultadoEnvio.RejeitadaSemEnvio){x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Disponivel;x.Falha="Falha simulada: nao enviado.";}
+  else if(resultadoEnvio.RejeitadaSemEnvio){x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="Falha simulada: nao enviado.";}
   else x.Falha="Resultado incerto; reserva mantida para reconciliacao.";
   Evento(x);
  }
+ await db.SaveChangesAsync(t);await tx.CommitAsync(t);}finally{Trava.Release();}
+}
+/// <summary>
+/// Simulated twin of the central's agenda prepare: requests of these appointments not yet sent are
+/// failed with AGENDA_ALTERADA_ANTES_ENVIO and their unit released, so a changed slot is never
+/// confirmed with old data. Sent requests keep their state.
+/// </summary>
+public async Task InvalidarAgendaAsync(int[] ids,CancellationToken t=default){if(ids.Length==0)return;await Trava.WaitAsync(t);try{await using var tx=await db.Database.BeginTransactionAsync(t);
+ foreach(var x in await Minhas.Where(x=>ids.Contains(x.AgendamentoId)&&x.Estado==EstadoConfirmacao.AguardandoEnvio).ToListAsync(t))
+ {x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="AGENDA_ALTERADA_ANTES_ENVIO";Evento(x);}
  await db.SaveChangesAsync(t);await tx.CommitAsync(t);}finally{Trava.Release();}
 }
 public async Task<bool>RetentarSimuladoAsync(Guid id,CancellationToken t=default)
@@ -210,12 +220,12 @@ public async Task<bool>RetentarSimuladoAsync(Guid id,CancellationToken t=default
   // Only a failed request of this installation, with its unit released and belonging to the
   // current cycle, can be retried; failures marked AGENDA_ALTERADA_ANTES_ENVIO never can.
   // Returning early leaves the transaction uncommitted, with nothing changed.
-  if(x==null||x.Falha=="AGENDA_ALTERADA_ANTES_ENVIO"||x.Estado!=EstadoConfirmacao.Falha||x.Unidade!=EstadoUnidade.Disponivel||ciclo?.Id!=x.CicloId)return false;
+  if(x==null||x.Falha=="AGENDA_ALTERADA_ANTES_ENVIO"||x.Estado!=EstadoConfirmacao.Falha||x.Unidade!=EstadoUnidade.Liberada||ciclo?.Id!=x.CicloId)return false;
   var franquia=await FranquiaAsync(t);
   if(franquia.Disponiveis==0)return false;
   // Retrying re-reserves a unit and returns the request to Pendente for the next
   // EnviarComTransporteSimuladoAsync.
-  x.Estado=EstadoConfirmacao.Pendente;x.Unidade=EstadoUnidade.Reservada;x.Falha=null;
+  x.Estado=EstadoConfirmacao.AguardandoEnvio;x.Unidade=EstadoUnidade.Reservada;x.Falha=null;
   Evento(x);await db.SaveChangesAsync(t);await tx.CommitAsync(t);
   return true;
  }finally{Trava.Release();}
@@ -223,7 +233,7 @@ public async Task<bool>RetentarSimuladoAsync(Guid id,CancellationToken t=default
 public async Task<bool>ReceberRespostaSimuladaAsync(Guid id,string mensagemId,string evento,EstadoConfirmacao estado,CancellationToken t=default)
 {
  // Only Confirmada or Cancelada are accepted, with a non-blank event id of at most 128 characters.
- if(estado is not(EstadoConfirmacao.Confirmada or EstadoConfirmacao.Cancelada)||string.IsNullOrWhiteSpace(evento)||evento.Length>128)return false;
+ if(estado is not(EstadoConfirmacao.Confirmada or EstadoConfirmacao.Recusada)||string.IsNullOrWhiteSpace(evento)||evento.Length>128)return false;
  await Trava.WaitAsync(t);
  try{
   await using var tx=await db.Database.BeginTransactionAsync(t);

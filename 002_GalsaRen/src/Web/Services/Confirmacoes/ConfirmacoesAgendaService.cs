@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using GalsaRen.Contratos;
-using GalsaRen.Campos;
 using GalsaRen.Web.Data;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;

@@ -2,10 +2,8 @@
  * Holds one Agenda operation's local state: its identifier, scope text, scheduled items as a
  * serialized list that defaults to an empty array, and whether it was applied.
  */
-using GalsaRen.Campos;
 using GalsaRen.Contratos;
 using GalsaRen.Web.Data;
-using GalsaRen.Web.Services.Catalogos;
 
 using Contrato = GalsaRen.Contratos;
 using Microsoft.EntityFrameworkCore;
