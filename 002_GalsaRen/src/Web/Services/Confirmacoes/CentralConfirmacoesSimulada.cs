@@ -63,7 +63,7 @@ public async Task AplicarPagamentoConfirmadoSimuladoAsync(string pagamento,Plano
   await db.SaveChangesAsync(t);await tx.CommitAsync(t);}finally{Trava.Release();}
 }
 /// <summary>
-/// Only an unexpired Mensal cycle grants 220 units; any other plan, or an expired cycle, gives 0.
+/// Only an unexpired Profissional cycle grants 220 units; any other plan, or an expired cycle, gives 0.
 /// Units are counted across both requests and reports of that cycle. For example, a 220 limit with
 /// 200 consumed and 15 reserved leaves 5 available, and the result never goes below 0.
 /// </summary>
@@ -232,7 +232,7 @@ public async Task<bool>RetentarSimuladoAsync(Guid id,CancellationToken t=default
 }
 public async Task<bool>ReceberRespostaSimuladaAsync(Guid id,string mensagemId,string evento,EstadoConfirmacao estado,CancellationToken t=default)
 {
- // Only Confirmada or Cancelada are accepted, with a non-blank event id of at most 128 characters.
+ // Only Confirmada or Recusada are accepted, with a non-blank event id of at most 128 characters.
  if(estado is not(EstadoConfirmacao.Confirmada or EstadoConfirmacao.Recusada)||string.IsNullOrWhiteSpace(evento)||evento.Length>128)return false;
  await Trava.WaitAsync(t);
  try{

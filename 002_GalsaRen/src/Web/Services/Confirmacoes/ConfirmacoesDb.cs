@@ -72,7 +72,7 @@ public sealed class EventoConfirmacao
     public long Id { get; set; }
     public string Licenca { get; set; } = "";
     public string Instalacao { get; set; } = "";
-    public string OrigemId { get; set; }
+    public string? OrigemId { get; set; }
     public string Conteudo { get; set; } = "";
 }
 public sealed class RelatorioConfirmacoes
