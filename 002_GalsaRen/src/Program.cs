@@ -59,6 +59,9 @@ public class Program
         builder.Services.AddSingleton<CoordenadorRestauracao>();
         builder.Services.AddSingleton(TimeProvider.System);
         builder.Services.AddSingleton<BackupPortatilService>();
+        // The exit and periodic backups run through the same BackupPortatilService instance.
+        builder.Services.AddSingleton<IExecutorBackupEncerramento>(sp => sp.GetRequiredService<BackupPortatilService>());
+        builder.Services.AdicionarBackupEncerramento();
         builder.Services.AddSingleton<ControleJanelaUnica>();
         builder.Services.AddSingleton<ICatalogoCid11, CatalogoCid11>();
         builder.Services.AddScoped<ClassificacaoDiagnosticaService>();

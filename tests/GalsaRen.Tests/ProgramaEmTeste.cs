@@ -74,6 +74,8 @@ public class ProgramaEmTeste : IDisposable
         var controlador = ActivatorUtilities.CreateInstance<T>(escopo.ServiceProvider);
         var http = new DefaultHttpContext { RequestServices = escopo.ServiceProvider };
         http.Response.Body = new MemoryStream();
+        // An endpoint makes views generate their links and form actions through endpoint routing.
+        http.SetEndpoint(new Endpoint(null, null, "GalsaRen.Tests"));
         if (usuarioId is int id)
             http.User = new ClaimsPrincipal(new ClaimsIdentity(
                 [new Claim(ClaimTypes.NameIdentifier, id.ToString()), new Claim(ClaimTypes.Name, "Titular Teste")],

@@ -236,7 +236,16 @@ public class AcessoController : Controller
     [HttpPost]
     [ActionName("Sair")]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> SairComBackup() => await FinalizarSaida();
+    public async Task<IActionResult> SairComBackup()
+    {
+        // The backup at exit runs before the cookie is cleared; its message is shown on the
+        // sign-in page. Outside Windows the key store is not supported, and the exit says so.
+        var saida = await HttpContext.RequestServices.GetRequiredService<ServicoBackupEncerramento>().PrepararSaidaAsync(HttpContext.RequestAborted);
+        TempData["Sucesso"] = !saida.Concluido && HttpContext.RequestServices.GetRequiredService<BackupPortatilService>().Situacao == "PlataformaNaoHomologada"
+            ? "Sessão encerrada. O backup automático na saída não é suportado neste sistema operacional (o chaveiro do backup exige Windows); use o backup manual em Backup."
+            : saida.Mensagem;
+        return await FinalizarSaida();
+    }
 
     [Authorize]
     [HttpPost]

@@ -1,10 +1,10 @@
 /*
  * Decides whether a SQLite database may receive a restore, and ties the local installation to this
  * computer. The restore check allows data only in fixed access, licence, device and migration
- * tables and those prefixed F14_. It also requires at most one identity row per table and a
- * professional document matching a stored licence or access document. DispositivoService treats
- * the first DispositivosLocais row as the installation identity and compares it with a hash of the
- * operating system's machine identifier.
+ * tables, those prefixed F14_ and the data-state row that every start writes. It also requires
+ * at most one identity row per table and a professional document matching a stored licence or
+ * access document. DispositivoService treats the first DispositivosLocais row as the installation
+ * identity and compares it with a hash of the operating system's machine identifier.
  */
 using GalsaRen.Web.Data;
 using Microsoft.Data.Sqlite;
@@ -30,7 +30,7 @@ internal static class DestinoRestauracao
  {
   foreach(var t in ValidacaoBackupSqlite.Tabelas(c,tx))
   {
-   if(Preservar(t)||t=="Psicologos")continue;
+   if(Preservar(t)||t=="Psicologos"||t=="EstadoBackupDados")continue;
    using(var k=ValidacaoBackupSqlite.Comando(c,"SELECT EXISTS(SELECT 1 FROM "+ValidacaoBackupSqlite.Q(t)+" LIMIT 1)",tx))if(Convert.ToInt64(k.ExecuteScalar())!=0)throw new BancoDestinoOcupadoException();
    // A table whose AUTOINCREMENT counter in sqlite_sequence has advanced counts as used, so rows
    // inserted and later deleted still block the restore.

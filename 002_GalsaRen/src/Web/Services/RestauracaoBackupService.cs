@@ -291,8 +291,9 @@ namespace GalsaRen.Web.Services
                             // had no professional at all.
                             if (tabela == "Psicologos" && psicologo != null && documentoOrigem == null) { AposCopiarTabela(++copiadas); continue; }
                             // Psicologos is emptied only now, after the preceding tables, and only
-                            // when its rows will be replaced from the backup.
-                            if (tabela == "Psicologos") ValidacaoBackupSqlite.Executar(d, "DELETE FROM main.Psicologos", tx);
+                            // when its rows will be replaced from the backup. The data-state row,
+                            // which every start writes even on an empty install, is replaced too.
+                            if (tabela is "Psicologos" or "EstadoBackupDados") ValidacaoBackupSqlite.Executar(d, "DELETE FROM main." + ValidacaoBackupSqlite.Q(tabela), tx);
                             List<ValidacaoBackupSqlite.Coluna> colunas = ValidacaoBackupSqlite.Colunas(tabela);
                             string lista = string.Join(',', colunas.Select(c => ValidacaoBackupSqlite.Q(c.Nome)));
                             // With a matched professional, that row gets the current password hash
