@@ -30,6 +30,10 @@ public class Program
     {
         // The QuestPDF licence is set first, before any document can be generated.
         QuestPDF.Settings.License = LicenseType.Community;
+        // The clinical PDF asks for Arial: installed fonts are used where present, and a machine
+        // without that family renders it with the library's bundled font instead of failing.
+        QuestPDF.Settings.UseSystemFonts = true;
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;
         var outputDirectory = AppContext.BaseDirectory;
         var currentDirectory = Directory.GetCurrentDirectory();
         var payloadDirectory = Path.Combine(currentDirectory, "EuPsibuild.Web");

@@ -73,6 +73,8 @@ public class ProgramaEmTeste : IDisposable
     {
         var controlador = ActivatorUtilities.CreateInstance<T>(escopo.ServiceProvider);
         var http = new DefaultHttpContext { RequestServices = escopo.ServiceProvider };
+        // An endpoint makes MVC build links through endpoint routing, as in a real request.
+        http.SetEndpoint(new Endpoint(null, null, "teste"));
         http.Response.Body = new MemoryStream();
         if (usuarioId is int id)
             http.User = new ClaimsPrincipal(new ClaimsIdentity(
@@ -87,7 +89,7 @@ public class ProgramaEmTeste : IDisposable
             ActionName = (string)rota.Values["action"]!
         }));
         controlador.TempData = escopo.ServiceProvider.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(http);
-        controlador.Url = new Microsoft.AspNetCore.Mvc.Routing.UrlHelper(controlador.ControllerContext);
+        controlador.Url = escopo.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Mvc.Routing.IUrlHelperFactory>().GetUrlHelper(controlador.ControllerContext);
         return controlador;
     }
 
