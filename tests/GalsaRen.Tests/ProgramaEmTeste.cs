@@ -74,6 +74,7 @@ public class ProgramaEmTeste : IDisposable
         var controlador = ActivatorUtilities.CreateInstance<T>(escopo.ServiceProvider);
         var http = new DefaultHttpContext { RequestServices = escopo.ServiceProvider };
         http.Response.Body = new MemoryStream();
+        http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, null));
         if (usuarioId is int id)
             http.User = new ClaimsPrincipal(new ClaimsIdentity(
                 [new Claim(ClaimTypes.NameIdentifier, id.ToString()), new Claim(ClaimTypes.Name, "Titular Teste")],
@@ -87,7 +88,7 @@ public class ProgramaEmTeste : IDisposable
             ActionName = (string)rota.Values["action"]!
         }));
         controlador.TempData = escopo.ServiceProvider.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(http);
-        controlador.Url = new Microsoft.AspNetCore.Mvc.Routing.UrlHelper(controlador.ControllerContext);
+        controlador.Url = escopo.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Mvc.Routing.IUrlHelperFactory>().GetUrlHelper(controlador.ControllerContext);
         return controlador;
     }
 
