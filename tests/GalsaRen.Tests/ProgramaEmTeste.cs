@@ -73,8 +73,6 @@ public class ProgramaEmTeste : IDisposable
     {
         var controlador = ActivatorUtilities.CreateInstance<T>(escopo.ServiceProvider);
         var http = new DefaultHttpContext { RequestServices = escopo.ServiceProvider };
-        // An endpoint makes MVC build links through endpoint routing, as in a real request.
-        http.SetEndpoint(new Endpoint(null, null, "teste"));
         http.Response.Body = new MemoryStream();
         // An endpoint makes views build their links with the program's endpoint routing.
         http.SetEndpoint(new Endpoint(null, null, null));
