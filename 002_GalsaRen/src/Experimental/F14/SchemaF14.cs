@@ -88,7 +88,7 @@ foreach(var t in new[]{ ("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limi
     {
         using var tx=c.BeginTransaction();
         // The version must equal Versao exactly, so a database stopped at version 1 is rejected.
-        using(var max=BancoRecuperacao.Q(c,tx,"SELECT MAX(Versao) FROM F14_Schema"))
+        using(var max=BancoRecuperacao.Q(c,tx,"SELECT COALESCE(MAX(Versao),0) FROM F14_Schema"))
             if(Convert.ToInt64(max.ExecuteScalar())!=Versao) throw new InvalidOperationException("Schema F14 não preparado.");
         Conferir(c,tx,"F14_Desafios",[("Id","TEXT"),("Finalidade","TEXT"),("Usuario","INTEGER"),("EmailHash","TEXT"),("Vinculo","TEXT"),("Salt","TEXT"),("Hash","TEXT"),("Estado","TEXT"),("Expira","INTEGER"),("Tentativas","INTEGER"),("PreparadoEm","INTEGER"),("Envios","INTEGER"),("AtualizadoEm","INTEGER")]);
         Conferir(c,tx,"F14_Limites",[("Chave","TEXT"),("Inicio","INTEGER"),("Ultimo","INTEGER"),("Total","INTEGER")]);
