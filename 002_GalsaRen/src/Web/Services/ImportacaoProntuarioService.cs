@@ -203,7 +203,8 @@ public sealed class ImportacaoProntuarioService(AppDbContext db, IDataProtection
             return JsonSerializer.Deserialize<List<SessaoImportadaResultado>>(anterior.ResultadoJson)!;
         }
         if (await db.Pacientes.FindAsync(d.PacienteId) is null) throw new InvalidOperationException("O paciente selecionado não existe mais; nenhuma sessão foi importada.");
-        await NumeracaoIndividualSessoesService.VerificarPacienteAsync(db, d.PacienteId);
+        try { await NumeracaoIndividualSessoesService.VerificarPacienteAsync(db, d.PacienteId); }
+        catch (NumeracaoHistoricaException exc) { throw new ImportacaoRevisaoException(exc.Message); }
         var linhas = new List<(EvolucaoProntuario Evolucao, string Origem)>();
         foreach (var l in v.Linhas)
         {
