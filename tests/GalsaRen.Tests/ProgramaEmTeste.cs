@@ -74,6 +74,8 @@ public class ProgramaEmTeste : IDisposable
         var controlador = ActivatorUtilities.CreateInstance<T>(escopo.ServiceProvider);
         var http = new DefaultHttpContext { RequestServices = escopo.ServiceProvider };
         http.Response.Body = new MemoryStream();
+        // An endpoint makes views build their links through the program's routes.
+        http.SetEndpoint(new Endpoint(null, null, "teste"));
         if (usuarioId is int id)
             http.User = new ClaimsPrincipal(new ClaimsIdentity(
                 [new Claim(ClaimTypes.NameIdentifier, id.ToString()), new Claim(ClaimTypes.Name, "Titular Teste")],
