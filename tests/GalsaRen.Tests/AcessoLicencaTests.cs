@@ -435,12 +435,12 @@ public class AcessoLicencaInstaladaTests(ProgramaComLicenca programa) : IClassFi
         var pagina = new DefaultHttpContext { RequestServices = escopo.ServiceProvider, User = Navegador.Usuario(1) };
         pagina.Request.Path = "/Pacientes";
         pagina.Request.Method = "GET";
-        await fiscalizacao.InvokeAsync(pagina, programa.Fabrica.Services.GetRequiredService<FiscalizacaoLicenca>());
-        Assert.Equal("/Licenca/Ativar", pagina.Response.Headers.Location.ToString());
+        await fiscalizacao.InvokeAsync(pagina, programa.Fabrica.Services.GetRequiredService<FiscalizacaoLicenca>(), escopo.ServiceProvider.GetRequiredService<LicencaService>());
+        Assert.Equal("/Licenca/Pagamento", pagina.Response.Headers.Location.ToString());
 
         using var cliente = Navegador.SemRedirecionar(programa);
         var inicio = await cliente.GetAsync("/");
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, inicio.StatusCode);
+        Assert.Equal("/Acesso/Entrar", inicio.Headers.Location!.AbsolutePath);
         Assert.NotEqual(HttpStatusCode.ServiceUnavailable, (await cliente.GetAsync("/Acesso/Entrar")).StatusCode);
     }
 

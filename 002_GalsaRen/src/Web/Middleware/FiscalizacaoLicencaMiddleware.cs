@@ -1,7 +1,8 @@
 /*
  * Applies the running licence check of FiscalizacaoLicenca to signed-in requests. While the check
- * blocks an installation that had a licence, pages are sent to licence activation (ending the
- * session when the check asks for it) and other requests get 403 with the reason.
+ * blocks an installation that had a licence, pages are sent to payment or activation by the same
+ * rule as sign-in (ending the session when the check asks for it) and other requests get 403 with
+ * the reason.
  */
 using GalsaRen.Web.Services;
 using Microsoft.AspNetCore.Authentication;
@@ -11,7 +12,7 @@ namespace GalsaRen.Web.Middleware;
 
 public sealed class FiscalizacaoLicencaMiddleware(RequestDelegate next)
 {
-    public async Task InvokeAsync(HttpContext context, FiscalizacaoLicenca fiscalizacao)
+    public async Task InvokeAsync(HttpContext context, FiscalizacaoLicenca fiscalizacao, LicencaService licencas)
     {
         if (context.User.Identity?.IsAuthenticated != true || RotasLivres.Contem(context.Request.Path))
         {
@@ -28,7 +29,7 @@ public sealed class FiscalizacaoLicencaMiddleware(RequestDelegate next)
             await context.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
         if (HttpMethods.IsGet(context.Request.Method))
         {
-            context.Response.Redirect("/Licenca/Ativar");
+            context.Response.Redirect(await LicencaMiddleware.DestinoAsync(licencas));
             return;
         }
         context.Response.StatusCode = StatusCodes.Status403Forbidden;

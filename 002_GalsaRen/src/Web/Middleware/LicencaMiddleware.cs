@@ -22,12 +22,21 @@ public sealed class LicencaMiddleware(RequestDelegate next)
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
             return;
         }
+        context.Response.Redirect(await DestinoAsync(licencas));
+    }
+
+    /// <summary>
+    /// Payment only for a stored, non-permanent licence whose validity has passed; activation
+    /// otherwise.
+    /// </summary>
+    internal static async Task<string> DestinoAsync(LicencaService licencas)
+    {
         var licenca = await licencas.ObterAsync();
-        context.Response.Redirect(licenca != null &&
-                                  licenca.Tipo != "PERMANENTE" &&
-                                  licenca.ValidoAte.HasValue &&
-                                  licenca.ValidoAte.Value <= DateTime.Now
+        return licenca != null &&
+               licenca.Tipo != "PERMANENTE" &&
+               licenca.ValidoAte.HasValue &&
+               licenca.ValidoAte.Value <= DateTime.Now
             ? "/Licenca/Pagamento"
-            : "/Licenca/Ativar");
+            : "/Licenca/Ativar";
     }
 }

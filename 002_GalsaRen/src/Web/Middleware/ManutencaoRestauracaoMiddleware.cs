@@ -1,7 +1,7 @@
 /*
  * Holds an access handle of CoordenadorRestauracao for the whole request, so a restore or the
- * backup at exit waits for it to end. While maintenance, a licence block or shutdown refuses entry
- * the request gets 503; the free paths pass without a handle.
+ * backup at exit waits for it to end. While maintenance, a licence block (for signed-in requests)
+ * or shutdown refuses entry the request gets 503; the free paths pass without a handle.
  */
 namespace GalsaRen.Web.Middleware;
 
@@ -14,7 +14,8 @@ public sealed class ManutencaoRestauracaoMiddleware(RequestDelegate next)
             await next(context);
             return;
         }
-        using var acesso = coordenador.Entrar();
+        // The licence block concerns signed-in work; an anonymous request goes on to sign-in.
+        using var acesso = coordenador.Entrar(context.User.Identity?.IsAuthenticated == true);
         if (acesso is null)
         {
             context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
