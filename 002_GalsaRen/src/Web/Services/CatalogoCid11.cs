@@ -14,6 +14,10 @@ public sealed class CatalogoCid11 : ICatalogoCid11
 {
     internal const string Arquivo = "cid11-saude-mental.json";
     private readonly IReadOnlyList<ItemCid11> itens;
+    /// <summary>
+    /// Code and title of each item, normalised once at load for the searches.
+    /// </summary>
+    private readonly IReadOnlyList<(ItemCid11 Item, string Codigo, string Titulo)> busca;
     private sealed record ArtefatoCid11(string Versao, List<ItemCid11> Itens);
 
     public CatalogoCid11(IHostEnvironment ambiente)
@@ -28,6 +32,7 @@ public sealed class CatalogoCid11 : ICatalogoCid11
         Versao = artefato.Versao;
         HashArtefato = Convert.ToHexString(SHA256.HashData(bytes));
         itens = artefato.Itens;
+        busca = itens.Select(i => (i, Normalizar(i.Codigo), Normalizar(i.Titulo))).ToList();
     }
 
     public string Versao { get; }
@@ -37,10 +42,11 @@ public sealed class CatalogoCid11 : ICatalogoCid11
     {
         var busca = Normalizar(termo);
         if (busca.Length == 0 || limite <= 0) return [];
-        return itens
-            .Where(i => Normalizar(i.Codigo).Contains(busca) || Normalizar(i.Titulo).Contains(busca))
-            .OrderBy(i => !Normalizar(i.Codigo).StartsWith(busca))
-            .ThenBy(i => i.Codigo, StringComparer.Ordinal)
+        return this.busca
+            .Where(i => i.Codigo.Contains(busca) || i.Titulo.Contains(busca))
+            .OrderBy(i => !i.Codigo.StartsWith(busca))
+            .ThenBy(i => i.Item.Codigo, StringComparer.Ordinal)
+            .Select(i => i.Item)
             .Take(limite)
             .ToList();
     }
