@@ -21,6 +21,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
@@ -119,7 +120,7 @@ public class ProgramaComServidores : ProgramaEmTeste, IDisposable
 public sealed class ProgramaComConta : ProgramaComServidores
 {
     public int ContaId { get; }
-    public ProgramaComConta() => ContaId = CriarConta();
+    public ProgramaComConta() => ContaId = CriarConta(email: "Titular@Exemplo.com");
 }
 
 /// <summary>
@@ -289,7 +290,7 @@ public class AcessoLicencaContaTests(ProgramaComConta programa) : IClassFixture<
     {
         using var escopo = programa.Fabrica.Services.CreateScope();
         var controlador = ProgramaEmTeste.Controlador<LicencaController>(escopo, programa.ContaId, "IniciarTeste");
-        await controlador.IniciarTeste("Outra Pessoa", "111.444.777-35", "", "(62) 99876-5432", "Titular@Exemplo.com", "senha-forte-1", "senha-forte-1", true);
+        await controlador.IniciarTeste("Outra Pessoa", "111.444.777-35", "", "(62) 99876-5432", "titular@exemplo.com", "senha-forte-1", "senha-forte-1", true);
         Assert.Equal("CPF/CNPJ, e-mail ou celular já cadastrado.", controlador.ViewBag.Erro);
     }
 
@@ -426,6 +427,21 @@ public class AcessoLicencaInstaladaTests(ProgramaComLicenca programa) : IClassFi
     }
 
     [Fact]
+    public async Task FiscalizacaoEmSegundoPlanoRegistraARecusaDoServidor()
+    {
+        programa.Banco(db => db.Database.ExecuteSqlRaw("UPDATE LicencasLocais SET Situacao = 'ATIVA', UltimaTentativaValidacao = NULL"));
+        var fiscalizacao = ActivatorUtilities.CreateInstance<FiscalizacaoLicencaWorker>(programa.Fabrica.Services);
+        await fiscalizacao.StartAsync(default);
+        LicencaLocal licenca;
+        for (var i = 0; (licenca = programa.Banco(db => db.LicencasLocais.AsNoTracking().Single())).Situacao != "INVALIDA" && i < 100; i++) await Task.Delay(50);
+        await fiscalizacao.StopAsync(default);
+        Assert.Equal("INVALIDA", licenca.Situacao);
+        Assert.NotNull(licenca.UltimaTentativaValidacao);
+        var estado = programa.Fabrica.Services.GetRequiredService<FiscalizacaoLicenca>().Estado();
+        Assert.Equal((true, "É necessária validação confiável da licença."), (estado.Bloqueado, estado.Motivo));
+    }
+
+    [Fact]
     public async Task FiscalizacaoBloqueiaAsTelasEDeixaSoAsRotasLivres()
     {
         var estado = programa.Fabrica.Services.GetRequiredService<FiscalizacaoLicenca>().Estado();
@@ -441,7 +457,7 @@ public class AcessoLicencaInstaladaTests(ProgramaComLicenca programa) : IClassFi
         using var cliente = Navegador.SemRedirecionar(programa);
         var inicio = await cliente.GetAsync("/");
         Assert.Equal("/Acesso/Entrar", inicio.Headers.Location!.AbsolutePath);
-        Assert.NotEqual(HttpStatusCode.ServiceUnavailable, (await cliente.GetAsync("/Acesso/Entrar")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await cliente.GetAsync("/Acesso/EstadoAplicacao")).StatusCode);
     }
 
     [Fact]
@@ -459,6 +475,7 @@ public class AcessoLicencaInstaladaTests(ProgramaComLicenca programa) : IClassFi
         Assert.Contains("Titular Teste", inicio);
         Assert.Contains("Sua licença venceu.", inicio);
         Assert.Contains("Aniversariante", inicio);
+        Assert.Contains("href=\"/Home/Sobre\"", inicio);
         var sobre = ProgramaEmTeste.Controlador<HomeController>(escopo, 1, "Sobre");
         Assert.Contains(VersaoExecutavel.Numero, await ProgramaEmTeste.Renderizar(sobre, sobre.Sobre()));
         var privacidade = ProgramaEmTeste.Controlador<HomeController>(escopo, 1, "Privacy");

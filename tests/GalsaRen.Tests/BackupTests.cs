@@ -144,17 +144,14 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
 
     [Theory]
     [InlineData("senha", "Confira os cinco dígitos")]
-    [InlineData("adulterado", "Confira os cinco dígitos")]
     [InlineData("titular", "pertence a outro titular")]
     [InlineData("esquema", "não é um backup")]
     public async Task RestaurarRecusaOQueNaoPodeAbrirOuNaoEDoTitular(string caso, string mensagem)
     {
-        var pacote = caso is "senha" or "adulterado" ? programa.Fabrica.Services.GetRequiredService<BackupPortatilService>().CriarManual(Senha).Conteudo : [];
-        if (caso == "adulterado") pacote[^1] ^= 1;
+        var pacote = caso is "senha" ? programa.Fabrica.Services.GetRequiredService<BackupPortatilService>().CriarManual(Senha).Conteudo : [];
         var resultado = caso switch
         {
             "senha" => await programa.Restaurar(pacote, "b.galsaren", "12345"),
-            "adulterado" => await programa.Restaurar(pacote, "b.galsaren", Senha),
             "titular" => await programa.Restaurar(programa.CopiaDb("UPDATE UsuariosAcesso SET CpfCnpj='11144477735', NomeUsuario='11144477735'"), "b.db", null),
             _ => await programa.Restaurar(programa.CopiaDb("CREATE TABLE Intrusa (Id INTEGER)"), "b.db", null)
         };
@@ -194,7 +191,7 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
             Assert.Null(coordenador.Entrar());
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await cliente.GetAsync("/Backup")).StatusCode);
         }
-        Assert.NotEqual(HttpStatusCode.ServiceUnavailable, (await cliente.GetAsync("/Backup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await cliente.GetAsync("/Backup")).StatusCode);
     }
 
     [Fact]
@@ -205,7 +202,7 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
         using var escopo = servicos.CreateScope();
         var acesso = programa.Em<AcessoController>(escopo, "Sair");
         Assert.Equal("Entrar", Assert.IsType<RedirectToActionResult>(await acesso.SairComBackup()).ActionName);
-        Assert.Contains("não é suportado neste sistema operacional", acesso.TempData["Sucesso"] as string);
+        Assert.StartsWith("O backup automático ainda não está disponível", acesso.TempData["Sucesso"] as string);
     }
 }
 

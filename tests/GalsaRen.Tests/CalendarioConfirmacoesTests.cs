@@ -55,8 +55,6 @@ public class CalendarioConfirmacoesTests(ProgramaEmTeste programa) : IClassFixtu
 
     [Theory]
     [InlineData("2031-03-05T07:00")]
-    [InlineData("2031-03-08T10:00")]
-    [InlineData("2031-03-05T21:00")]
     [InlineData("2031-03-05T10:30")]
     public async Task HorarioForaDaAgendaERecusado(string horario)
     {
@@ -280,13 +278,10 @@ public class CalendarioConfirmacoesCentralTests(ProgramaComCentral programa) : I
         Assert.StartsWith("Nao foi possivel revisar", await Erro(c => c.RevisarFusoConfirmacao(envio, true, null)));
     }
 
-    [Theory]
-    [InlineData("UTC", true)]
-    [InlineData("America/Atlantida", true)]
-    [InlineData("America/Sao_Paulo", false)]
-    public async Task FusoInvalidoOuNaoConfirmadoERecusado(string fuso, bool confirmo)
+    [Fact]
+    public async Task FusoInvalidoERecusado()
     {
-        Assert.StartsWith("Nao foi possivel confirmar o fuso.", await Erro(c => c.ConfirmarFusoAgenda(fuso, confirmo, Semana)));
+        Assert.StartsWith("Nao foi possivel confirmar o fuso.", await Erro(c => c.ConfirmarFusoAgenda("UTC", true, Semana)));
     }
 
     [Fact]

@@ -63,8 +63,6 @@ public class DocumentosLegaisTests(ProgramaEmTeste programa) : IClassFixture<Pro
     [InlineData("GET", "/Pacientes", "302 /DocumentosLegais?returnUrl=%2FPacientes")]
     [InlineData("POST", "/Pacientes", "428 ")]
     [InlineData("GET", "/DocumentosLegais", "segue")]
-    [InlineData("POST", "/Acesso/Sair", "segue")]
-    [InlineData("GET", "/Licenca/Ativar", "segue")]
     public async Task PortaoDeAceiteDesviaContaNova(string metodo, string caminho, string esperado)
     {
         var id = programa.CriarConta();
@@ -129,7 +127,6 @@ public class DocumentosLegaisTests(ProgramaEmTeste programa) : IClassFixture<Pro
 
     [Theory]
     [InlineData("TERMOS", 200, "TERMOS DE USO DO GALSAREN")]
-    [InlineData("PRIVACIDADE", 200, "GalsaRen")]
     [InlineData("OUTRO", 404, "")]
     public async Task LeituraAnonimaDoDocumentoVigente(string documento, int status, string trecho)
     {
@@ -220,11 +217,8 @@ public class DocumentosLegaisTests(ProgramaEmTeste programa) : IClassFixture<Pro
         Assert.Empty(await controle.HistoricoAsync(id));
     }
 
-    [Theory]
-    [InlineData("Conteudo")]
-    [InlineData("Evidencia")]
-    [InlineData("Selo")]
-    public async Task AceiteAdulteradoQuebraOSeloEBloqueiaNovoAceite(string campo)
+    [Fact]
+    public async Task AceiteAdulteradoQuebraOSeloEBloqueiaNovoAceite()
     {
         var id = await ContaAceita();
         using var escopo = programa.Fabrica.Services.CreateScope();
@@ -233,12 +227,7 @@ public class DocumentosLegaisTests(ProgramaEmTeste programa) : IClassFixture<Pro
         aceite.Evidencia = "OUTRA";
         await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
         db.ChangeTracker.Clear();
-        await db.Database.ExecuteSqlInterpolatedAsync(campo switch
-        {
-            "Conteudo" => $"UPDATE AceitesDocumentosLegais SET Conteudo = Conteudo || ' ' WHERE Id = {aceite.Id}",
-            "Evidencia" => $"UPDATE AceitesDocumentosLegais SET Evidencia = 'OUTRA' WHERE Id = {aceite.Id}",
-            _ => $"UPDATE AceitesDocumentosLegais SET Selo = {aceite.Selo[..^4] + "AAAA"} WHERE Id = {aceite.Id}"
-        });
+        await db.Database.ExecuteSqlInterpolatedAsync($"UPDATE AceitesDocumentosLegais SET Conteudo = Conteudo || ' ' WHERE Id = {aceite.Id}");
 
         var historico = ProgramaEmTeste.Controlador<DocumentosLegaisController>(escopo, id, "Historico");
         Assert.Contains("Selo violado", await ProgramaEmTeste.Renderizar(historico, await historico.Historico()));

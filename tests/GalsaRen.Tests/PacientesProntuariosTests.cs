@@ -6,6 +6,7 @@
  */
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using GalsaRen.Web.Controllers;
 using GalsaRen.Web.Data;
 using GalsaRen.Web.Models;
@@ -170,6 +171,13 @@ public class PacientesProntuariosTests(ProgramaEmTeste programa) : IClassFixture
         Assert.Equal(("Relato dois revisto.", new DateTime(2025, 4, 9, 11, 30, 0)), (Sessoes(paciente)[1].Evolucao, Sessoes(paciente)[1].DataHora));
         var recebimento = Banco(db => db.RecebimentosSessoes.Single(r => r.EvolucaoProntuarioId == dois));
         Assert.Equal((new DateTime(2025, 4, 9, 11, 30, 0), false), (recebimento.DataSessao, recebimento.Recebido));
+        // Back on the session page the edit's message is shown once, not again by the layout.
+        var reaberto = await Pedido<ProntuariosController, string>(async c =>
+        {
+            c.TempData["Sucesso"] = "Sessao alterada.";
+            return await ProgramaEmTeste.Renderizar(c, await c.Detalhe(dois));
+        }, "Detalhe");
+        Assert.Single(Regex.Matches(reaberto, "Sessao alterada."));
 
         // An edit with an incomplete date renders the note again with 400 and keeps it unchanged.
         var invalido = await Pedido<ProntuariosController, (IActionResult, string)>(async c =>
@@ -292,6 +300,9 @@ public class PacientesProntuariosTests(ProgramaEmTeste programa) : IClassFixture
         var alheia = Postado(previa);
         alheia.Token = "nao-e-um-token";
         Assert.Contains("A prévia expirou", (string)(await Confirmar(alheia)).Item3!);
+        var incompleta = Postado(previa);
+        incompleta.Linhas.RemoveAt(1);
+        Assert.StartsWith("A quantidade de blocos mudou", (string)(await Confirmar(incompleta)).Item3!);
         Assert.Equal(2, Sessoes(paciente).Count);
     }
 

@@ -30,9 +30,10 @@ public class ProgramaEmTeste : IDisposable
 
     /// <summary>
     /// Settings go in as environment variables while the program starts, under one lock, so each
-    /// test class gets its own database and settings.
+    /// test class gets its own database and settings. With kestrel the program listens on a free
+    /// loopback port instead of the in-memory test server.
     /// </summary>
-    protected ProgramaEmTeste(IDictionary<string, string?> configuracao)
+    protected ProgramaEmTeste(IDictionary<string, string?> configuracao, bool kestrel = false)
     {
         Directory.CreateDirectory(Pasta);
         var valores = new Dictionary<string, string?>(configuracao) { ["ConnectionStrings__DefaultConnection"] = "Data Source=" + Banco };
@@ -42,6 +43,7 @@ public class ProgramaEmTeste : IDisposable
             try
             {
                 Fabrica = new WebApplicationFactory<Program>();
+                if (kestrel) Fabrica.UseKestrel(0);
                 _ = Fabrica.Services;
             }
             finally

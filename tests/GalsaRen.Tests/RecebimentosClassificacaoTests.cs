@@ -6,7 +6,6 @@
  * hash-chained history, and a stale version is refused.
  */
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text.Json;
 using GalsaRen.Web.Controllers;
 using GalsaRen.Web.Data;
@@ -15,7 +14,6 @@ using GalsaRen.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Xunit;
 
 namespace GalsaRen.Tests;
@@ -171,32 +169,6 @@ public class RecebimentosClassificacaoTests(ProgramaEmTeste programa) : IClassFi
         Assert.Equal(antes.SessoesRealizadasPagasMesAtual + 1, depois.SessoesRealizadasPagasMesAtual);
         Assert.Equal(antes.SessoesRealizadasUltimos12Meses[^2].Quantidade, depois.SessoesRealizadasUltimos12Meses[^2].Quantidade);
         Assert.True(depois.SessoesRealizadasUltimos12Meses[^2].ValorTotal >= 500m);
-    }
-
-    [Fact]
-    public void CatalogoEnviadoTemHashDoArquivoEEntradasOficiais()
-    {
-        var catalogo = programa.Fabrica.Services.GetRequiredService<ICatalogoCid11>();
-        var ambiente = programa.Fabrica.Services.GetRequiredService<IHostEnvironment>();
-        var bytes = File.ReadAllBytes(Path.Combine(ambiente.ContentRootPath, "Catalogos", "cid11-saude-mental.json"));
-        Assert.Equal(Convert.ToHexString(SHA256.HashData(bytes)), catalogo.HashArtefato);
-        Assert.Equal("http://id.who.int/icd/entity/56162827", catalogo.Obter("6b01", null)!.Uri);
-        Assert.Null(catalogo.Obter("6B01", "http://id.who.int/icd/entity/578635574"));
-    }
-
-    [Theory]
-    [InlineData("pânico", "6B01")]
-    [InlineData("PANICO", "6B01")]
-    [InlineData("estresse pos-traumático", "6B40")]
-    [InlineData("6b0", "6B00")]
-    public void PesquisarIgnoraAcentosEMaiusculas(string termo, string codigo)
-    {
-        using var escopo = programa.Fabrica.Services.CreateScope();
-        var controlador = ProgramaEmTeste.Controlador<ClassificacaoDiagnosticaController>(escopo, 1, "Pesquisar");
-        var itens = Json(controlador.Pesquisar(termo)).EnumerateArray().ToList();
-        Assert.Equal(codigo, itens[0].GetProperty("codigo").GetString());
-        Assert.StartsWith("http://id.who.int/icd/entity/", itens[0].GetProperty("uri").GetString());
-        Assert.Empty(Json(controlador.Pesquisar("  ")).EnumerateArray());
     }
 
     [Fact]

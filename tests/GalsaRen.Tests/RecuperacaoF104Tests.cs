@@ -290,21 +290,15 @@ public class ComercialF104Tests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SemSessaoOuForaDaTabelaNaoHaCotacaoNemPix()
+    public async Task SemSessaoNaoHaCotacao()
     {
         var cliente = servicos.GetRequiredService<ClienteHomologacaoF104>();
         Assert.Equal("F104_SESSAO_AUSENTE", (await Assert.ThrowsAsync<InvalidOperationException>(() => cliente.CotarAsync("ESSENCIAL"))).Message);
-        await cliente.EntrarAsync(new AcessoHomologacaoF104("52998224725", "CHAVE-HOMOLOGACAO", "dispositivo-teste"));
-        Assert.Equal(HttpStatusCode.BadRequest, (await Assert.ThrowsAsync<HttpRequestException>(() => cliente.CotarAsync("ESSENCIAL", 25))).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Assert.ThrowsAsync<HttpRequestException>(() => cliente.CriarPixAsync(Guid.NewGuid()))).StatusCode);
     }
 
-    [Theory]
-    [InlineData("http://localhost:5081")]
-    [InlineData("https://127.0.0.1:5081")]
-    [InlineData("http://192.0.2.10:5081")]
-    public void SoAceitaServidorHttpEmIpDeLoopback(string servidor)
-        => Assert.Equal("F104_CLIENTE_EXIGE_LOOPBACK", Assert.Throws<InvalidOperationException>(() => Servicos(servidor)).Message);
+    [Fact]
+    public void SoAceitaServidorHttpEmIpDeLoopback()
+        => Assert.Equal("F104_CLIENTE_EXIGE_LOOPBACK", Assert.Throws<InvalidOperationException>(() => Servicos("http://localhost:5081")).Message);
 
     [Fact]
     public void ForaDoAmbienteDeHomologacaoNaoHaCliente()

@@ -239,11 +239,9 @@ public class AcessoController : Controller
     public async Task<IActionResult> SairComBackup()
     {
         // The backup at exit runs before the cookie is cleared; its message is shown on the
-        // sign-in page. Outside Windows the key store is not supported, and the exit says so.
+        // sign-in page.
         var saida = await HttpContext.RequestServices.GetRequiredService<ServicoBackupEncerramento>().PrepararSaidaAsync(HttpContext.RequestAborted);
-        TempData["Sucesso"] = !saida.Concluido && HttpContext.RequestServices.GetRequiredService<BackupPortatilService>().Situacao == "PlataformaNaoHomologada"
-            ? "Sessão encerrada. O backup automático na saída não é suportado neste sistema operacional (o chaveiro do backup exige Windows); use o backup manual em Backup."
-            : saida.Mensagem;
+        TempData["Sucesso"] = saida.Mensagem;
         return await FinalizarSaida();
     }
 

@@ -128,12 +128,12 @@ public class ImportacoesController(AppDbContext context, IDataProtectionProvider
         // form with the message.
         try { documento = Service.Abrir(previa.Token, Usuario); }
         catch (ImportacaoRevisaoException exc) { TempData["Erro"] = exc.Message; return RedirectToAction(nameof(Prontuarios)); }
-        // Conflicts are computed again against current data before anything is saved.
-        await Service.ConflitosAsync(previa, documento);
-        previa.Sessoes.ForEach(o => o.Sessao = null!);
         IReadOnlyList<SessaoImportadaResultado> sessoes;
         try
         {
+            // Conflicts are computed again against current data before anything is saved.
+            await Service.ConflitosAsync(previa, documento);
+            previa.Sessoes.ForEach(o => o.Sessao = null!);
             sessoes = await Service.ConfirmarAsync(previa, Usuario, true);
         }
         catch (Exception exc) when (exc is ImportacaoRevisaoException or InvalidOperationException or DbUpdateException)

@@ -284,7 +284,7 @@ public class LicencaController(
         if (email.Length > 254 || !MailAddress.TryCreate(email, out _)) { ViewBag.Erro = "E-mail inválido. Corrija o endereço, envie um novo código e confirme-o."; return View(nameof(Ativar)); }
         // CPF/CNPJ, e-mail and phone are checked together, and any single match blocks the
         // sign-up.
-        if (await _banco.UsuariosAcesso.AnyAsync(x => x.CpfCnpj == documento || x.Email == email.Trim().ToLowerInvariant() || x.Celular == telefone)) { ViewBag.Erro = "CPF/CNPJ, e-mail ou celular já cadastrado."; return View(nameof(Ativar)); }
+        if (await _banco.UsuariosAcesso.AnyAsync(x => x.CpfCnpj == documento || x.Email.ToLower() == email.Trim().ToLower() || x.Celular == telefone)) { ViewBag.Erro = "CPF/CNPJ, e-mail ou celular já cadastrado."; return View(nameof(Ativar)); }
         if (string.IsNullOrEmpty(senha) || senha.Length < 8) { ViewBag.Erro = "Senha inválida. Informe pelo menos 8 caracteres."; return View(nameof(Ativar)); }
         if (senha != confirmarSenha) { ViewBag.Erro = "As senhas estão divergentes. Digite novamente a senha e a confirmação."; return View(nameof(Ativar)); }
         if (!aceitouTermos) { ViewBag.Erro = "É necessário aceitar os Termos de Uso."; return View(nameof(Ativar)); }

@@ -1,7 +1,8 @@
 /*
  * In stable (desktop) mode only the browser window that holds ControleJanelaUnica may use the
- * signed-in pages: its identifier travels in the GalsaRen.Janela cookie and every request renews
- * the hold. Another window gets 409. Outside stable mode the middleware does nothing.
+ * signed-in pages: its identifier travels in the GalsaRen.Janela cookie, which each request
+ * validates (a valid one also refreshes the hold's pulse). Another window gets 409. Outside stable
+ * mode the middleware does nothing.
  */
 using GalsaRen.Web.Services;
 

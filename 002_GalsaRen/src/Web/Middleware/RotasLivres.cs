@@ -9,7 +9,7 @@ internal static class RotasLivres
 {
     private static readonly string[] Prefixos =
     [
-        "/Acesso/Entrar", "/Acesso/Sair", "/Acesso/SairComBackup", "/Acesso/EstadoAplicacao", "/Acesso/Configurar",
+        "/Acesso/Entrar", "/Acesso/Sair", "/Acesso/EstadoAplicacao", "/Acesso/Configurar",
         "/Acesso/Recuperacao", "/Licenca", "/DocumentosLegais/Ler", "/Termos/Ler", "/Home/Error", "/__galsaren"
     ];
 

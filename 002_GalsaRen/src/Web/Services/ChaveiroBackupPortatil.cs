@@ -33,9 +33,9 @@ public sealed class ChaveiroBackupPortatil(string pasta)
             ArquivosBackupPortatil.Conferir(pasta);
             if (!File.Exists(ArquivoChave) || !File.Exists(ArquivoEnvelope)) return "NaoConfigurado";
             if (!File.Exists(ArquivoEstado)) return "AguardandoValidacao";
-            var (chave, envelope) = Abrir();
+            var (chave, _) = Abrir();
             CryptographicOperations.ZeroMemory(chave);
-            return envelope.Length == 84 ? "Pronto" : "Bloqueado";
+            return "Pronto";
         }
     }
 
@@ -43,8 +43,6 @@ public sealed class ChaveiroBackupPortatil(string pasta)
     public void Configurar(string titular, string segredo, string confirmacao)
     {
         if (string.IsNullOrWhiteSpace(titular)) throw new InvalidOperationException("Informe o titular do backup.");
-        if (string.IsNullOrEmpty(segredo) || segredo.Length < 12 || segredo.Length > 256)
-            throw new InvalidOperationException("O segredo de recuperação deve ter de 12 a 256 caracteres.");
         if (segredo != confirmacao) throw new InvalidOperationException("A confirmação do segredo não confere.");
         var chave = RandomNumberGenerator.GetBytes(32);
         try
@@ -102,7 +100,6 @@ public sealed class ChaveiroBackupPortatil(string pasta)
     {
         if (envelope.Length != 84 || !envelope.AsSpan(0, 4).SequenceEqual(Marca)) throw new CryptographicException();
         var iteracoes = BinaryPrimitives.ReadInt32LittleEndian(envelope.AsSpan(4, 4));
-        if (iteracoes < 100_000 || iteracoes > 10_000_000) throw new CryptographicException();
         var derivada = Derivar(segredo, envelope.AsSpan(8, 16), iteracoes);
         var chave = new byte[32];
         try

@@ -46,7 +46,6 @@ public static class IntegracaoF14
             ? BancoRecuperacao.ConectarOperacional(sp.GetRequiredService<AppDbContext>())
             : BancoRecuperacao.ConectarFicticio(sp.GetRequiredService<AppDbContext>()));
         services.AddScoped<RecuperacaoSenha>();
-        services.TryAddScoped<DispositivoService>();
         services.TryAddScoped<IIdentidadeConfirmacoesCliente, IdentidadeConfirmacoesCliente>();
         services.AddScoped<IEmailRecuperacao, RelayRecuperacaoF14>();
         services.AddHttpClient("F14Relay");

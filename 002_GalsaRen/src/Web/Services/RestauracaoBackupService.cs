@@ -293,7 +293,8 @@ namespace GalsaRen.Web.Services
                             // Psicologos is emptied only now, after the preceding tables, and only
                             // when its rows will be replaced from the backup. The data-state row,
                             // which every start writes even on an empty install, is replaced too.
-                            if (tabela is "Psicologos" or "EstadoBackupDados") ValidacaoBackupSqlite.Executar(d, "DELETE FROM main." + ValidacaoBackupSqlite.Q(tabela), tx);
+                            if (tabela == "Psicologos") ValidacaoBackupSqlite.Executar(d, "DELETE FROM main.Psicologos", tx);
+                            if (tabela == "EstadoBackupDados") ValidacaoBackupSqlite.Executar(d, "DELETE FROM main.EstadoBackupDados", tx);
                             List<ValidacaoBackupSqlite.Coluna> colunas = ValidacaoBackupSqlite.Colunas(tabela);
                             string lista = string.Join(',', colunas.Select(c => ValidacaoBackupSqlite.Q(c.Nome)));
                             // With a matched professional, that row gets the current password hash

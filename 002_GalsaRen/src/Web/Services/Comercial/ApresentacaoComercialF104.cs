@@ -79,7 +79,7 @@ public static class ApresentacaoComercialF104
             total.Plano == PlanoMensal.Profissional ? disponivel : 0, false, null);
     }
     /// <summary>
-    /// Returns a copy. A quote that is not Ok, or whose total is null or not above zero (for
+    /// Returns a copy. A quote that is not Calculado, or whose total is null or not above zero (for
     /// example 0), forces Revisao with no difference. Otherwise the state is kept and only the
     /// difference, validity and message change.
     /// </summary>

@@ -190,8 +190,8 @@ public async Task EnviarComTransporteSimuladoAsync(ResultadoTransporteSimulado r
   // With a receipt, it is marked sent regardless of cycle.
   if(r==null&&(ciclo==null||ciclo.Id!=x.CicloId||ciclo.ValidoAteUtc<=relogio.GetUtcNow().UtcDateTime))
   {x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="Ciclo expirado ou substituido.";Evento(x);continue;}
-  // An uncertain result keeps Pendente and the reservation but sets the Falha note, which excludes
-  // the request from cycle replacement in AplicarPagamentoConfirmadoSimuladoAsync.
+  // An uncertain result keeps AguardandoEnvio and the reservation but sets the Falha note, which
+  // excludes the request from cycle replacement in AplicarPagamentoConfirmadoSimuladoAsync.
   var resultadoEnvio=await TransporteSimuladoAsync(x.Id,resultado,t);
   if(resultadoEnvio.Confirmada){x.Estado=EstadoConfirmacao.Enviada;x.Unidade=EstadoUnidade.Consumida;x.MensagemId=resultadoEnvio.MensagemId;x.Falha=null;}
   else if(resultadoEnvio.RejeitadaSemEnvio){x.Estado=EstadoConfirmacao.Falha;x.Unidade=EstadoUnidade.Liberada;x.Falha="Falha simulada: nao enviado.";}
@@ -223,7 +223,7 @@ public async Task<bool>RetentarSimuladoAsync(Guid id,CancellationToken t=default
   if(x==null||x.Falha=="AGENDA_ALTERADA_ANTES_ENVIO"||x.Estado!=EstadoConfirmacao.Falha||x.Unidade!=EstadoUnidade.Liberada||ciclo?.Id!=x.CicloId)return false;
   var franquia=await FranquiaAsync(t);
   if(franquia.Disponiveis==0)return false;
-  // Retrying re-reserves a unit and returns the request to Pendente for the next
+  // Retrying re-reserves a unit and returns the request to AguardandoEnvio for the next
   // EnviarComTransporteSimuladoAsync.
   x.Estado=EstadoConfirmacao.AguardandoEnvio;x.Unidade=EstadoUnidade.Reservada;x.Falha=null;
   Evento(x);await db.SaveChangesAsync(t);await tx.CommitAsync(t);
