@@ -148,7 +148,7 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
     [InlineData("esquema", "não é um backup")]
     public async Task RestaurarRecusaOQueNaoPodeAbrirOuNaoEDoTitular(string caso, string mensagem)
     {
-        var pacote = caso is "senha" ? programa.Fabrica.Services.GetRequiredService<BackupPortatilService>().CriarManual(Senha).Conteudo : [];
+        var pacote = caso == "senha" ? programa.Fabrica.Services.GetRequiredService<BackupPortatilService>().CriarManual(Senha).Conteudo : [];
         var resultado = caso switch
         {
             "senha" => await programa.Restaurar(pacote, "b.galsaren", "12345"),

@@ -254,10 +254,10 @@ public class ContratosTests
     public void RespostaOnlineRecusadaSemProvaOuSemChaveConhecida()
     {
         var resposta = new JsonObject { ["valida"] = true, ["mensagem"] = "ok" };
-        var nonce = new string('a', 64);
-        Assert.False(VerificadorLicencaDigital.Verificar(resposta, nonce, "/api/licencas/validar", new Dictionary<string, string>(), Emissao));
+        var (nonce, semChaves) = (new string('a', 64), new Dictionary<string, string>());
+        Assert.False(VerificadorLicencaDigital.Verificar(resposta, nonce, "/api/licencas/validar", semChaves, Emissao));
         resposta["provaLicenca"] = new JsonObject { ["kid"] = "k1", ["payload"] = "e30=", ["assinatura"] = Convert.ToBase64String(new byte[64]) };
-        Assert.False(VerificadorLicencaDigital.Verificar(resposta, nonce, "/api/licencas/validar", new Dictionary<string, string>(), Emissao));
+        Assert.False(VerificadorLicencaDigital.Verificar(resposta, nonce, "/api/licencas/validar", semChaves, Emissao));
     }
 
     private sealed class Relogio(DateTimeOffset parede) : TimeProvider
