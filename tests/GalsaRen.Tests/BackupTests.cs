@@ -1,10 +1,11 @@
 /*
  * Backup, restore and the backup at exit, run from behind the licence gate through the program's
- * own services: the manual backup is created, downloaded and confirmed, and the backup page and
- * the home page show its time; a backup is restored over later changes while the account still
- * signs in; wrong passwords, another holder's backup, tampered packages and foreign schemas are
- * refused; a key-format package opens here; maintenance refuses requests; the exit says why no
- * backup was made; and a new installation counts as empty and receives a backup.
+ * own services: the manual backup is created under the account's password, downloaded and
+ * confirmed, and the backup page and the home page show its time; a backup is restored over later
+ * changes while the account still signs in, and not with the holder's five digits; wrong
+ * passwords, another holder's backup, tampered packages and foreign schemas are refused; a
+ * key-format package opens here; maintenance refuses requests; the exit says why no backup was
+ * made; and a new installation counts as empty and receives a backup.
  */
 using System.Buffers.Binary;
 using System.Net;
@@ -86,13 +87,13 @@ public class ProgramaBackup : ProgramaEmTeste
 
 public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup>
 {
-    private const string Senha = "52998";
+    private const string Senha = "senha-forte-1";
 
     private async Task<byte[]> CriarPeloControlador()
     {
         using var escopo = programa.Fabrica.Services.CreateScope();
         var controlador = programa.Em<BackupController>(escopo, "Criar");
-        var arquivo = Assert.IsType<FileContentResult>(await controlador.Criar());
+        var arquivo = Assert.IsType<FileContentResult>(await controlador.Criar(Senha));
         Assert.EndsWith(".galsaren", arquivo.FileDownloadName);
         var hash = controlador.Response.Headers["X-GalsaRen-Backup-Sha256"].ToString();
         Assert.Equal(Convert.ToHexString(SHA256.HashData(arquivo.FileContents)), hash);
@@ -124,6 +125,7 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
         var pacote = await CriarPeloControlador();
         programa.Adicionar("Depois do Backup");
 
+        Assert.Contains("Confira a senha de acesso", (await programa.Restaurar(pacote, "copia.galsaren", "52998")).Erro);
         var conferido = Assert.IsType<ViewResult>((await programa.Restaurar(pacote, "copia.galsaren", Senha)).Resultado);
         Assert.Equal("ConfirmarRestauracao", conferido.ViewName);
         var origem = (Dictionary<string, long>)conferido.ViewData["ResumoOrigem"]!;
@@ -143,7 +145,7 @@ public class BackupTests(ProgramaBackup programa) : IClassFixture<ProgramaBackup
     }
 
     [Theory]
-    [InlineData("senha", "Confira os cinco dígitos")]
+    [InlineData("senha", "Confira a senha de acesso")]
     [InlineData("titular", "pertence a outro titular")]
     [InlineData("esquema", "não é um backup")]
     public async Task RestaurarRecusaOQueNaoPodeAbrirOuNaoEDoTitular(string caso, string mensagem)

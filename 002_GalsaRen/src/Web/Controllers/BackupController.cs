@@ -1,6 +1,7 @@
 using GalsaRen.Web.Data;
 using GalsaRen.Web.Models;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
@@ -29,14 +30,13 @@ namespace GalsaRen.Web.Controllers
             return View();
         }
 
-        private async Task<string> SenhaBackupAsync()
+        private async Task<string> SenhaBackupAsync(string? senha)
         {
             if (!int.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var id)) throw new InvalidOperationException();
             var conta = await _context.UsuariosAcesso.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id);
             if (conta is null) throw new InvalidOperationException();
-            var documento = new string((string.IsNullOrWhiteSpace(conta.CpfCnpj) ? conta.NomeUsuario : conta.CpfCnpj).Where(char.IsAsciiDigit).ToArray());
-            if (documento.Length is not 11 and not 14) throw new InvalidOperationException("CPF/CNPJ do acesso não está disponível.");
-            return documento[..5];
+            if (string.IsNullOrEmpty(senha) || new PasswordHasher<UsuarioAcesso>().VerifyHashedPassword(conta, conta.SenhaHash, senha) == PasswordVerificationResult.Failed) throw new InvalidOperationException("Senha de acesso inválida.");
+            return senha;
         }
 
         private SqliteConnectionStringBuilder BancoExistente()
@@ -127,12 +127,12 @@ namespace GalsaRen.Web.Controllers
         }
 
         [HttpPost, ValidateAntiForgeryToken, EnableRateLimiting("login")]
-        public async Task<IActionResult> Criar()
+        public async Task<IActionResult> Criar(string? senha)
         {
             try
             {
                 BancoExistente();
-                var resultado = _backup.CriarManual(await SenhaBackupAsync());
+                var resultado = _backup.CriarManual(await SenhaBackupAsync(senha));
                 var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(resultado.Conteudo));
                 var id = Guid.NewGuid().ToString("N");
                 _cache.Set("backup-manual:" + id, new BackupPendente(hash, resultado.DadosAlteradosEmUtc), TimeSpan.FromMinutes(10));
@@ -142,7 +142,7 @@ namespace GalsaRen.Web.Controllers
             }
             catch (Exception)
             {
-                TempData["Erro"] = "Não foi possível criar o backup criptografado. Os dados instalados foram preservados.";
+                TempData["Erro"] = "Não foi possível criar o backup criptografado. Confira a senha de acesso. Os dados instalados foram preservados.";
                 return RedirectToAction(nameof(Index));
             }
         }
@@ -162,9 +162,9 @@ namespace GalsaRen.Web.Controllers
             if (arquivoBackup is null || arquivoBackup.Length == 0) { TempData["Erro"] = "Selecione um arquivo de backup."; return RedirectToAction(nameof(Index)); }
             var portatil = string.Equals(Path.GetExtension(arquivoBackup.FileName), ".galsaren", StringComparison.OrdinalIgnoreCase);
             if ((!portatil && !string.Equals(Path.GetExtension(arquivoBackup.FileName), ".db", StringComparison.OrdinalIgnoreCase)) || arquivoBackup.Length > 134_226_048L) { TempData["Erro"] = "Selecione um backup .db ou .galsaren compatível (até 128 MiB mais os metadados do contêiner)."; return RedirectToAction(nameof(Index)); }
-            var credencialPortatil = credencialBackup?.Length == 5 && credencialBackup.All(char.IsAsciiDigit);
+            var credencialPortatil = credencialBackup?.Length is >= 8 and <= 256 || credencialBackup?.Length == 5 && credencialBackup.All(char.IsAsciiDigit);
             var credencialLegada = credencialBackup?.Length is >= 20 and <= 256;
-            if (portatil && !credencialPortatil && !credencialLegada) { TempData["Erro"] = "Informe os cinco dígitos ou a credencial original de um backup antigo."; return RedirectToAction(nameof(Index)); }
+            if (portatil && !credencialPortatil && !credencialLegada) { TempData["Erro"] = "Informe a senha de acesso usada no backup ou, para backup antigo, os cinco dígitos ou a credencial original."; return RedirectToAction(nameof(Index)); }
             string? pasta = null, recebido = null, descriptografado = null;
             var restaurado = false;
             try
@@ -223,7 +223,7 @@ namespace GalsaRen.Web.Controllers
             }
             catch (BackupTitularDivergenteException) { TempData["Erro"] = "Este backup pertence a outro titular e não pode ser restaurado nesta instalação."; }
             catch (BackupIncompativelException) { TempData["Erro"] = "O arquivo não é um backup Eu, Psi compatível, íntegro e completo. Nenhum dado foi restaurado."; }
-            catch (CryptographicException) { TempData["Erro"] = "Não foi possível abrir o backup. Confira os cinco dígitos ou, para backup antigo, use a credencial original."; }
+            catch (CryptographicException) { TempData["Erro"] = "Não foi possível abrir o backup. Confira a senha de acesso usada no backup ou, para backup antigo, os cinco dígitos ou a credencial original."; }
             catch (SqliteException exceptionError) when (exceptionError.SqliteErrorCode is 5 or 6) { TempData["Erro"] = "O banco está em uso. Aguarde o término das operações e tente novamente. Nenhum dado foi restaurado."; }
             catch (Exception)
             {

@@ -67,7 +67,7 @@ public class DocumentosLegaisController(ControleDocumentosLegais controle) : Con
         // goes Home because the prefix check ignores case.
         if ((await _controle.PendentesAsync(Usuario)).Count == 0)
             return Url.IsLocalUrl(returnUrl) && !returnUrl!.StartsWith("/DocumentosLegais", StringComparison.OrdinalIgnoreCase) ? LocalRedirect(returnUrl!) : RedirectToAction(nameof(HomeController.Index), "Home");
-        return RedirectToAction(nameof(Index));
+        return RedirectToAction(nameof(Index), new { returnUrl });
     }
 
     [HttpGet]

@@ -100,7 +100,7 @@ public sealed class RecursosController : Controller
                 Process.Start(new ProcessStartInfo(manual)
                 {
                     UseShellExecute = true
-                });
+                })?.Dispose();
 
                 // The view receives just the file name, not the full server path.
                 return View(

@@ -51,7 +51,7 @@ public static class ValidacaoBackupSqlite
  /// Internal sqlite_ tables such as sqlite_sequence, which AUTOINCREMENT creates, are skipped so
  /// they never count as unknown tables.
  /// </summary>
- internal static List<string> Tabelas(SqliteConnection c,SqliteTransaction? tx=null){ using var cmd=Comando(c,"SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'",tx); using var r=cmd.ExecuteReader(); var l=new List<string>(); while(r.Read())l.Add(r.GetString(0)); return l; }
+ internal static List<string> Tabelas(SqliteConnection c,SqliteTransaction? tx=null){ using var cmd=Comando(c,"SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'",tx); using var r=cmd.ExecuteReader(); var l=new List<string>(); while(r.Read())l.Add(r.GetString(0)); return l; }
  /// <summary>
  /// Reduces a table to three comparable parts. Columns come from table_xinfo as name, upper-cased
  /// type, not-null flag, primary-key position and hidden flag; default values are not compared.

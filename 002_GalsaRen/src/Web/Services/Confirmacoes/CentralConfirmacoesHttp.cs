@@ -198,6 +198,7 @@ public sealed class CentralConfirmacoesHttp:IConfirmacoesCentral
   await TravaCache.WaitAsync(t);
   try
   {
+   await using var trava=await TravaPersistenteAsync(t);
    await PrepararCacheAsync(t);
    var cursor=await db.Cursores.FindAsync(new object[]{escopo},t);
    if(cursor is null){cursor=new(){Escopo=escopo};db.Cursores.Add(cursor);}

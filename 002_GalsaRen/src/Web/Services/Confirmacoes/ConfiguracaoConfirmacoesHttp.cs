@@ -60,6 +60,7 @@ public static class ConfiguracaoConfirmacoesHttp
             {
                 DataSource = banco,
                 Mode = SqliteOpenMode.ReadOnly,
+                Pooling = false,
             };
             using var identidade = new SqliteConnection(csb.ToString());
             identidade.Open();
