@@ -163,8 +163,7 @@ namespace GalsaRen.Web.Controllers
             var portatil = string.Equals(Path.GetExtension(arquivoBackup.FileName), ".galsaren", StringComparison.OrdinalIgnoreCase);
             if ((!portatil && !string.Equals(Path.GetExtension(arquivoBackup.FileName), ".db", StringComparison.OrdinalIgnoreCase)) || arquivoBackup.Length > 134_226_048L) { TempData["Erro"] = "Selecione um backup .db ou .galsaren compatível (até 128 MiB mais os metadados do contêiner)."; return RedirectToAction(nameof(Index)); }
             var credencialPortatil = credencialBackup?.Length is >= 8 and <= 256 || credencialBackup?.Length == 5 && credencialBackup.All(char.IsAsciiDigit);
-            var credencialLegada = credencialBackup?.Length is >= 20 and <= 256;
-            if (portatil && !credencialPortatil && !credencialLegada) { TempData["Erro"] = "Informe a senha de acesso usada no backup ou, para backup antigo, os cinco dígitos ou a credencial original."; return RedirectToAction(nameof(Index)); }
+            if (portatil && !credencialPortatil) { TempData["Erro"] = "Informe a senha de acesso usada no backup ou, para backup antigo, os cinco dígitos ou a credencial original."; return RedirectToAction(nameof(Index)); }
             string? pasta = null, recebido = null, descriptografado = null;
             var restaurado = false;
             try
