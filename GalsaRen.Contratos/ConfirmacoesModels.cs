@@ -2,7 +2,6 @@
  * Declares confirmation states and the client contract for requesting session confirmations,
  * reading the allowance and syncing changes.
  */
-using System.Collections.ObjectModel;using System.Text.RegularExpressions;
 
 namespace GalsaRen.Contratos;
 public enum PlanoConfirmacoes{Essencial=0,Profissional=1,Nenhum=2}
