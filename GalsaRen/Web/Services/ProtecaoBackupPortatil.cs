@@ -47,8 +47,8 @@ internal sealed class ProtecaoBackupPortatil(byte[] chave,byte[] envelope) : IPr
         var cifrado=new byte[interior.Length];var tag=new byte[16];
         using(var ae=new AesGcm(Chave,16))ae.Encrypt(cabecalho.AsSpan(92,12),interior,cifrado,tag,cabecalho);
         // CreateNew throws if the destination exists, so an existing package is never overwritten.
-        using var ídeA=new FileStream(destino,FileMode.CreateNew,FileAccess.Write,FileShare.None);
-        ídeA.Write(cabecalho);ídeA.Write(tag);ídeA.Write(cifrado);ídeA.Flush(flushToDisk:true);
+        using var arquivo=new FileStream(destino,FileMode.CreateNew,FileAccess.Write,FileShare.None);
+        arquivo.Write(cabecalho);arquivo.Write(tag);arquivo.Write(cifrado);arquivo.Flush(flushToDisk:true);
         }finally{CryptographicOperations.ZeroMemory(planoComum);if(interior is not null)CryptographicOperations.ZeroMemory(interior);}
     }
     private static byte[] Cabecalho(Stream f)
@@ -62,14 +62,14 @@ internal sealed class ProtecaoBackupPortatil(byte[] chave,byte[] envelope) : IPr
     }
     public static DescritorPortatil Recuperar(string pacote,string destino,string segredo)
     {
-        using var ídeIn=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);
+        using var entrada=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);
         // The recovered key is zeroed once extraction ends, whether it succeeds or throws.
-        var h=Cabecalho(ídeIn);var chave=ChaveiroBackupPortatil.Recuperar(h.AsSpan(8,84).ToArray(),segredo);try{return Extrair(ídeIn,h,chave,destino);}finally{CryptographicOperations.ZeroMemory(chave);}
+        var h=Cabecalho(entrada);var chave=ChaveiroBackupPortatil.Recuperar(h.AsSpan(8,84).ToArray(),segredo);try{return Extrair(entrada,h,chave,destino);}finally{CryptographicOperations.ZeroMemory(chave);}
     }
     private static DescritorPortatil Extrair(Stream f,byte[] h,byte[] k,string destino)
     {
         var t=new byte[16];f.ReadExactly(t);var cifrado=new byte[checked((int)(f.Length-128))];f.ReadExactly(cifrado);
-        var plano=new byte[cifrado.Length];string? temporário=null;
+        var plano=new byte[cifrado.Length];string? temporario=null;
         try{
          using(var ae=new AesGcm(k,16))ae.Decrypt(h.AsSpan(92,12),cifrado,t,plano,h);
          using var mem=new MemoryStream(plano);using var br=new BinaryReader(mem,Encoding.UTF8,true);
@@ -83,21 +83,21 @@ internal sealed class ProtecaoBackupPortatil(byte[] chave,byte[] envelope) : IPr
          // The temp file is moved in only after its fingerprint matches, and the move without
          // overwrite fails if destino already exists. The finally block deletes any leftover temp
          // file.
-         ArquivosBackupPortatil.Conferir(destino);temporário=destino+"."+Guid.NewGuid().ToString("N")+".tmp";
-         using(var saída=new FileStream(temporário,FileMode.CreateNew,FileAccess.Write,FileShare.None)){saída.Write(snapshot);saída.Flush(flushToDisk:true);}
-         if(ImpressaoBackupPortatil.Calcular(temporário,true)!=d.Impressao)throw new InvalidDataException();
-         File.Move(temporário,destino,overwrite:false);return d;
-        }finally{CryptographicOperations.ZeroMemory(plano);if(temporário is not null&&File.Exists(temporário))File.Delete(temporário);}
+         ArquivosBackupPortatil.Conferir(destino);temporario=destino+"."+Guid.NewGuid().ToString("N")+".tmp";
+         using(var saida=new FileStream(temporario,FileMode.CreateNew,FileAccess.Write,FileShare.None)){saida.Write(snapshot);saida.Flush(flushToDisk:true);}
+         if(ImpressaoBackupPortatil.Calcular(temporario,true)!=d.Impressao)throw new InvalidDataException();
+         File.Move(temporario,destino,overwrite:false);return d;
+        }finally{CryptographicOperations.ZeroMemory(plano);if(temporario is not null&&File.Exists(temporario))File.Delete(temporario);}
     }
     public DescritorPortatil? Verificar(string pacote,string staging)
     {
-        var verificação=Path.Combine(staging,$"validar-{Guid.NewGuid():N}.db");
-        try{using var ídeIn=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);
+        var verificacao=Path.Combine(staging,$"validar-{Guid.NewGuid():N}.db");
+        try{using var entrada=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);
          // A package sealed under a different envelope returns null before any decryption, and the
          // staging copy is always deleted.
-         var h=Cabecalho(ídeIn);if(!h.AsSpan(8,84).SequenceEqual(Envelope))return null;return Extrair(ídeIn,h,Chave,verificação);
+         var h=Cabecalho(entrada);if(!h.AsSpan(8,84).SequenceEqual(Envelope))return null;return Extrair(entrada,h,Chave,verificacao);
         }catch(Exception ex)when(ex is IOException or InvalidDataException or CryptographicException or JsonException or BackupIncompativelException or SqliteException)
         {return null;}
-        finally{if(File.Exists(verificação))File.Delete(verificação);}
+        finally{if(File.Exists(verificacao))File.Delete(verificacao);}
     }
 }

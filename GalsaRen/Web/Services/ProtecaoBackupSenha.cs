@@ -30,9 +30,9 @@ internal static class ProtecaoBackupSenha
     private static ReadOnlySpan<byte> Contexto => "GalsaRen/Backup/Senha/v2"u8;
     internal static bool EhFormatoNovo(string caminho)
     {
-        using var ídeA=File.OpenRead(caminho);Span<byte> m=stackalloc byte[8];
+        using var arquivo=File.OpenRead(caminho);Span<byte> m=stackalloc byte[8];
         // A file shorter than eight bytes returns false instead of throwing.
-        return ídeA.Read(m)==m.Length&&m.SequenceEqual(Magia);
+        return arquivo.Read(m)==m.Length&&m.SequenceEqual(Magia);
     }
     internal static void Gravar(string snapshot,string destino,DescritorPortatil descritor,string senha)
     {
@@ -54,22 +54,22 @@ internal static class ProtecaoBackupSenha
          var cab=new byte[44];Magia.CopyTo(cab);sal.CopyTo(cab,8);nonce.CopyTo(cab,24);BinaryPrimitives.WriteInt64LittleEndian(cab.AsSpan(36),interior.Length);
          var cifrado=new byte[interior.Length];var tag=new byte[16];
          using(var ae=new AesGcm(chave,16))ae.Encrypt(nonce.AsSpan(),interior,cifrado,tag,[..cab,..Contexto]);
-         using var ídeA=new FileStream(destino,FileMode.CreateNew,FileAccess.Write,FileShare.None);
-         ídeA.Write(cab);ídeA.Write(tag);ídeA.Write(cifrado);ídeA.Flush(flushToDisk:true);
+         using var arquivo=new FileStream(destino,FileMode.CreateNew,FileAccess.Write,FileShare.None);
+         arquivo.Write(cab);arquivo.Write(tag);arquivo.Write(cifrado);arquivo.Flush(flushToDisk:true);
         }finally{CryptographicOperations.ZeroMemory(chave);CryptographicOperations.ZeroMemory(interiorPlano);if(interior is not null)CryptographicOperations.ZeroMemory(interior);}
     }
     internal static DescritorPortatil Recuperar(string pacote,string destino,string senha,bool validarEstrutura=true)
     {
         // An empty or overlong password fails here, before the file is opened.
         if(string.IsNullOrEmpty(senha)||senha.Length>256)throw new CryptographicException();
-        using var ídeIn=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);var cab=new byte[44];ídeIn.ReadExactly(cab);
+        using var entrada=new FileStream(pacote,FileMode.Open,FileAccess.Read,FileShare.Read);var cab=new byte[44];entrada.ReadExactly(cab);
         var n=BinaryPrimitives.ReadInt64LittleEndian(cab.AsSpan(36));
         // These checks run before the costly key derivation, so a malformed file fails quickly.
         // The file must be exactly 44 + 16 + n bytes.
-        if(!cab.AsSpan(0,8).SequenceEqual(Magia)||n<1||n>Limite+8*1024||ídeIn.Length!=60+n)throw new InvalidDataException();
-        var tag=new byte[16];ídeIn.ReadExactly(tag);var cifrado=new byte[checked((int)n)];ídeIn.ReadExactly(cifrado);
+        if(!cab.AsSpan(0,8).SequenceEqual(Magia)||n<1||n>Limite+8*1024||entrada.Length!=60+n)throw new InvalidDataException();
+        var tag=new byte[16];entrada.ReadExactly(tag);var cifrado=new byte[checked((int)n)];entrada.ReadExactly(cifrado);
         var plano=new byte[cifrado.Length];
-        var chave=Rfc2898DeriveBytes.Pbkdf2(senha.AsSpan(),cab.AsSpan(8,16),Iteracoes,HashAlgorithmName.SHA256,32);string? temporário=null;
+        var chave=Rfc2898DeriveBytes.Pbkdf2(senha.AsSpan(),cab.AsSpan(8,16),Iteracoes,HashAlgorithmName.SHA256,32);string? temporario=null;
         try{
          using(var ae=new AesGcm(chave,16))ae.Decrypt(cab.AsSpan(24,12),cifrado,tag,plano,[..cab,..Contexto]);
          using var mem=new MemoryStream(plano);using var br=new BinaryReader(mem,Encoding.UTF8,true);
@@ -80,12 +80,12 @@ internal static class ProtecaoBackupSenha
          if(d is null||d.Versao!=2||d.Tipo!="GALSAREN-PORTATIL-SENHA-AES256GCM-V2"||d.Categoria!="Manual"||interno<1||interno>Limite||mem.Length-mem.Position!=interno)throw new InvalidDataException();
          var snapshot=plano.AsSpan((int)mem.Position,interno);
          if(Convert.ToHexString(SHA256.HashData(snapshot))!=d.HashSnapshot)throw new InvalidDataException();
-         ArquivosBackupPortatil.Conferir(destino);temporário=destino+"."+Guid.NewGuid().ToString("N")+".tmp";
-         using(var saída=new FileStream(temporário,FileMode.CreateNew,FileAccess.Write,FileShare.None)){saída.Write(snapshot);saída.Flush(flushToDisk:true);}
+         ArquivosBackupPortatil.Conferir(destino);temporario=destino+"."+Guid.NewGuid().ToString("N")+".tmp";
+         using(var saida=new FileStream(temporario,FileMode.CreateNew,FileAccess.Write,FileShare.None)){saida.Write(snapshot);saida.Flush(flushToDisk:true);}
          // validarEstrutura is passed to the fingerprint calculation, and a mismatch leaves
          // destino untouched because the finally block deletes the temp file.
-         if(ImpressaoBackupPortatil.Calcular(temporário,validarEstrutura)!=d.Impressao)throw new InvalidDataException();
-         File.Move(temporário,destino,overwrite:false);return d;
-        }finally{CryptographicOperations.ZeroMemory(chave);CryptographicOperations.ZeroMemory(plano);if(temporário is not null&&File.Exists(temporário))File.Delete(temporário);}
+         if(ImpressaoBackupPortatil.Calcular(temporario,validarEstrutura)!=d.Impressao)throw new InvalidDataException();
+         File.Move(temporario,destino,overwrite:false);return d;
+        }finally{CryptographicOperations.ZeroMemory(chave);CryptographicOperations.ZeroMemory(plano);if(temporario is not null&&File.Exists(temporario))File.Delete(temporario);}
     }
 }

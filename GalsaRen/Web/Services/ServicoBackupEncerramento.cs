@@ -12,8 +12,8 @@ namespace GalsaRen.Web.Services;
 
 public sealed class ServicoBackupEncerramento : IDisposable
 {
-    private IExecutorBackupEncerramento atu;
-    private CoordenadorRestauracao atv;
+    private IExecutorBackupEncerramento executor;
+    private CoordenadorRestauracao operacoes;
     /// <summary>
     /// Capacity one: PrepararSaidaAsync and CicloPeriodicoAsync wait here in turn and release in
     /// finally, even on failure.
@@ -22,17 +22,17 @@ public sealed class ServicoBackupEncerramento : IDisposable
 
     public ServicoBackupEncerramento(IExecutorBackupEncerramento executor, CoordenadorRestauracao operacoes)
     {
-        atu = executor;
-        atv = operacoes;
+        this.executor = executor;
+        this.operacoes = operacoes;
     }
 
-    public bool Disponivel => atu.RecuperacaoPortatilVerificada;
-    public bool AceitaAtivacao => atu is IAtivacaoBackupPortatil;
+    public bool Disponivel => executor.RecuperacaoPortatilVerificada;
+    public bool AceitaAtivacao => executor is IAtivacaoBackupPortatil;
     public ResultadoBackupSaida? UltimoResultado { get; private set; }
 
     public async Task AguardarAtivacao(CancellationToken token)
     {
-        if (atu is IAtivacaoBackupPortatil ativacao) await ativacao.AguardarAtivacao(token);
+        if (executor is IAtivacaoBackupPortatil ativacao) await ativacao.AguardarAtivacao(token);
     }
 
     /// <summary>
@@ -45,7 +45,7 @@ public sealed class ServicoBackupEncerramento : IDisposable
             return await new BackupEncerramentoPendente().ExecutarAsync(token);
         try
         {
-            return await atu.ExecutarAsync(token);
+            return await executor.ExecutarAsync(token);
         }
         catch (Exception excecao) when (excecao is not OutOfMemoryException)
         {
@@ -60,8 +60,8 @@ public sealed class ServicoBackupEncerramento : IDisposable
     {
         do
         {
-            await atv.BloquearEDrenar().WaitAsync(token);
-        } while (!atv.SelarSeDrenado());
+            await operacoes.BloquearEDrenar().WaitAsync(token);
+        } while (!operacoes.SelarSeDrenado());
 
         return UltimoResultado = new("Bloqueado", "Encerramento seguro solicitado. O acesso já estava bloqueado; nenhum backup foi exportado.");
     }
@@ -72,18 +72,18 @@ public sealed class ServicoBackupEncerramento : IDisposable
         try
         {
             // A shutdown already begun elsewhere ends here without exporting a backup.
-            if (pararServidor && atv.EncerramentoIniciado)
+            if (pararServidor && operacoes.EncerramentoIniciado)
                 return await ConcluirEncerramentoJaBloqueadoAsync(token);
             // Without verified recovery, an ordinary exit skips the maintenance handle entirely.
             if (!Disponivel && !pararServidor)
                 return UltimoResultado = await ExecutarSeguroAsync(token);
-            using (var manutencao = await atv.ManutencaoAsync(token))
+            using (var manutencao = await operacoes.ManutencaoAsync(token))
             {
                 // A null handle means maintenance was refused; a shutdown that started meanwhile
                 // is finished rather than reported as busy.
                 if (manutencao is null)
                 {
-                    if (pararServidor && atv.EncerramentoIniciado)
+                    if (pararServidor && operacoes.EncerramentoIniciado)
                         return await ConcluirEncerramentoJaBloqueadoAsync(token);
                     return new("Ocupado", "Aguarde as operações em andamento antes de encerrar.");
                 }
@@ -91,15 +91,15 @@ public sealed class ServicoBackupEncerramento : IDisposable
                 // Blocking starts while the maintenance handle is still held; the drain is awaited
                 // only after the using block disposes the handle.
                 if (pararServidor)
-                    atv.BloquearEDrenar();
+                    operacoes.BloquearEDrenar();
             }
 
             if (pararServidor)
             {
-                await atv.BloquearEDrenar().WaitAsync(token);
+                await operacoes.BloquearEDrenar().WaitAsync(token);
                 // When sealing fails, Ocupado is returned, but UltimoResultado keeps the backup
                 // outcome already recorded.
-                if (!atv.SelarSeDrenado())
+                if (!operacoes.SelarSeDrenado())
                     return new("Ocupado", "Aguarde a conclusão das operações.");
             }
 
@@ -122,7 +122,7 @@ public sealed class ServicoBackupEncerramento : IDisposable
         await fila.WaitAsync(token);
         try
         {
-            using var acesso = atv.Entrar();
+            using var acesso = operacoes.Entrar();
             // A null handle means shutdown or maintenance holds access; no backup runs and
             // UltimoResultado is untouched.
             if (acesso is null) return new("Ocupado", "Encerramento ou manutenção em andamento.");
@@ -139,12 +139,12 @@ public sealed class ServicoBackupEncerramento : IDisposable
 
 public sealed class BackupEnquantoAberto : BackgroundService
 {
-    private ServicoBackupEncerramento atw;
-    private TimeProvider atx;
+    private ServicoBackupEncerramento backup;
+    private TimeProvider tempo;
     public BackupEnquantoAberto(ServicoBackupEncerramento backup, TimeProvider tempo)
     {
-        atw = backup;
-        atx = tempo;
+        this.backup = backup;
+        this.tempo = tempo;
     }
 
     protected override async Task ExecuteAsync(CancellationToken token)
@@ -153,18 +153,18 @@ public sealed class BackupEnquantoAberto : BackgroundService
         {
             // Returns immediately when the executor has no activation step; otherwise it waits
             // until recovery is validated.
-            await atw.AguardarAtivacao(token);
+            await backup.AguardarAtivacao(token);
             // If recovery is still unverified after activation, the loop never starts for this
             // run.
-            if (!atw.Disponivel)
+            if (!backup.Disponivel)
                 return;
             // The injected TimeProvider drives the ticks, so a substitute provider can advance
             // time in tests.
-            using var timer = new PeriodicTimer(TimeSpan.FromMinutes(5), atx);
+            using var timer = new PeriodicTimer(TimeSpan.FromMinutes(5), tempo);
             // The first backup runs right away; each later one follows a five-minute tick.
-            await atw.CicloPeriodicoAsync(token);
+            await backup.CicloPeriodicoAsync(token);
             while (await timer.WaitForNextTickAsync(token))
-                await atw.CicloPeriodicoAsync(token);
+                await backup.CicloPeriodicoAsync(token);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

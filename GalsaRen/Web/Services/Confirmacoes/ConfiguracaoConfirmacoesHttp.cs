@@ -62,17 +62,15 @@ public static class ConfiguracaoConfirmacoesHttp
                 Mode = SqliteOpenMode.ReadOnly,
                 Pooling = false,
             };
-            using var identidade = new SqliteConnection(csb.ToString());
-            identidade.Open();
-            using var att = identidade.CreateCommand();
-            att.CommandText = """SELECT COUNT(*) FROM sqlite_master WHERE name IN ('Cursores','Itens') AND type='table'""";
-            if (Convert.ToInt32(att.ExecuteScalar()) != 2)
+            using var conexao = new SqliteConnection(csb.ToString());
+            conexao.Open();
+            using var comando = conexao.CreateCommand();
+            comando.CommandText = """SELECT COUNT(*) FROM sqlite_master WHERE name IN ('Cursores','Itens') AND type='table'""";
+            if (Convert.ToInt32(comando.ExecuteScalar()) != 2)
                 throw new InvalidOperationException("Arquivo nao pertence ao cache de confirmacoes.");
         }
 
-        var secretoArquivo = "";
-
-        services.AddSingleton(new OpcoesClienteConfirmacoes(uri, banco, secretoArquivo));
+        services.AddSingleton(new OpcoesClienteConfirmacoes(uri, banco, Fuso: ""));
         services.AddSingleton(TimeProvider.System);
         services.AddDbContext<CacheConfirmacoesCliente>(o => o.UseSqlite(
                 new SqliteConnectionStringBuilder { DataSource = banco }.ToString()),
