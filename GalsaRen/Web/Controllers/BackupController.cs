@@ -199,8 +199,8 @@ namespace GalsaRen.Web.Controllers
                 using (var atual = Arquivo(destino.DataSource, SqliteOpenMode.ReadOnly))
                 {
                     atual.Open();
-                    using var comando = atual.BeginTransaction();
-                    vazio = DestinoRestauracao.EstaVazio(atual, comando);
+                    using var transacao = atual.BeginTransaction();
+                    vazio = DestinoRestauracao.EstaVazio(atual, transacao);
                     resumoDestino = Resumo(atual);
                 }
                 var usuarioId = int.Parse(User.FindFirstValue(ClaimTypes.NameIdentifier)!);
@@ -223,7 +223,7 @@ namespace GalsaRen.Web.Controllers
             catch (BackupTitularDivergenteException) { TempData["Erro"] = "Este backup pertence a outro titular e não pode ser restaurado nesta instalação."; }
             catch (BackupIncompativelException) { TempData["Erro"] = "O arquivo não é um backup Eu, Psi compatível, íntegro e completo. Nenhum dado foi restaurado."; }
             catch (CryptographicException) { TempData["Erro"] = "Não foi possível abrir o backup. Confira a senha de acesso usada no backup ou, para backup antigo, os cinco dígitos ou a credencial original."; }
-            catch (SqliteException exceptionError) when (exceptionError.SqliteErrorCode is 5 or 6) { TempData["Erro"] = "O banco está em uso. Aguarde o término das operações e tente novamente. Nenhum dado foi restaurado."; }
+            catch (SqliteException ex) when (ex.SqliteErrorCode is 5 or 6) { TempData["Erro"] = "O banco está em uso. Aguarde o término das operações e tente novamente. Nenhum dado foi restaurado."; }
             catch (Exception)
             {
                 TempData["Erro"] = "Não foi possível validar ou concluir a restauração. Os dados anteriores foram preservados. Confira o arquivo e tente novamente.";

@@ -50,7 +50,7 @@ public class RecebimentosController : Controller
         var inicioMesPizza = new DateTime(mesReferenciaPizza.Year, mesReferenciaPizza.Month, 1);
         var fimMesPizza = inicioMesPizza.AddMonths(1);
 
-        var sessoesRealizadasMesAtual = await ConsultarSessoesRealizadas()
+        var sessoesRealizadasMesPizza = await ConsultarSessoesRealizadas()
             .Where(recebimento => recebimento.DataSessao >= inicioMesPizza
                                   && recebimento.DataSessao < fimMesPizza)
             .ToListAsync();
@@ -110,8 +110,8 @@ public class RecebimentosController : Controller
             Recebidos = recebidos,
             ResumoMensal = resumoMensal,
             // Usam de referência apenas sessões efetivamente realizadas.
-            SessoesRealizadasPagasMesAtual = sessoesRealizadasMesAtual.Count(recebimento => recebimento.Recebido),
-            SessoesRealizadasAReceberMesAtual = sessoesRealizadasMesAtual.Count(recebimento => !recebimento.Recebido),
+            SessoesRealizadasPagasMesAtual = sessoesRealizadasMesPizza.Count(recebimento => recebimento.Recebido),
+            SessoesRealizadasAReceberMesAtual = sessoesRealizadasMesPizza.Count(recebimento => !recebimento.Recebido),
             SessoesRealizadasUltimos12Meses = graficoSessoesRealizadas
         };
 

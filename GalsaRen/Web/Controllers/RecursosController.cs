@@ -81,7 +81,7 @@ public sealed class RecursosController : Controller
         NoStore = true)]
     public IActionResult Manual()
     {
-        var manual = Documento("Manual-Oficial-GalsaRen-1.0.0.pdf");
+        var manual = CaminhoDocumento("Manual-Oficial-GalsaRen-1.0.0.pdf");
 
         if (!System.IO.File.Exists(manual))
             return NotFound("Manual oficial indisponível nesta instalação.");
@@ -142,13 +142,13 @@ public sealed class RecursosController : Controller
         foreach (var (id, titulo, arquivo, metadata) in ArquivosJuridicos())
         {
             var conteudo = await System.IO.File.ReadAllTextAsync(
-                Documento(arquivo));
+                CaminhoDocumento(arquivo));
 
             // GetProperty throws when "versao" is absent; a JSON null value falls back to "não
             // informada".
             using var json = System.Text.Json.JsonDocument.Parse(
                 await System.IO.File.ReadAllTextAsync(
-                    Documento(metadata)));
+                    CaminhoDocumento(metadata)));
 
             string versao = json.RootElement
                 .GetProperty("versao")
@@ -228,7 +228,7 @@ public sealed class RecursosController : Controller
                 "A consulta não cria, substitui ou atualiza aceites. O registro legado de Termos não comprova aceite da Política de Privacidade."));
     }
 
-    private string Documento(string nome)
+    private string CaminhoDocumento(string nome)
         => Path.Combine(
             ambiente.ContentRootPath,
             "Documentos",

@@ -15,8 +15,8 @@ namespace GalsaRen.Web.Models
         /// </summary>
         public string SessaoCorrida(RecebimentoSessao recebimento)
         {
-            return SessoesCorridas.TryGetValue(recebimento.EvolucaoProntuarioId, out long id)
-                ? id.ToString()
+            return SessoesCorridas.TryGetValue(recebimento.EvolucaoProntuarioId, out long numero)
+                ? numero.ToString()
                 : "—";
         }
 

@@ -98,14 +98,14 @@ public sealed class BackupPortatilService : IExecutorBackupEncerramento, IAtivac
         // Unverified recovery delegates to the pending executor instead of opening the keychain.
         if (!RecuperacaoPortatilVerificada)
             return new BackupEncerramentoPendente().ExecutarAsync(token);
-        var (chave, impressao) = Chaveiro.Abrir();
+        var (chave, envelope) = Chaveiro.Abrir();
         try
         {
             // The first 16 bytes of the key's SHA-256 form a Guid, so the same key always yields
             // the same control id.
             var controle = new Guid(SHA256.HashData(chave).AsSpan(..16));
             var resultado = new MotorBackupPortatil(new(Banco, Pasta, controle),
-                new ProtecaoBackupPortatil(chave, impressao)).Executar();
+                new ProtecaoBackupPortatil(chave, envelope)).Executar();
             // Engine states are mapped: Criado becomes Concluido, CriadoComAvisoRotacao becomes
             // Concluido with a rotation warning, both no-change states become SemAlteracoes, and
             // any other state passes through with the engine's message.
@@ -231,7 +231,7 @@ public sealed class BackupPortatilService : IExecutorBackupEncerramento, IAtivac
     {
         if (!RecuperacaoPortatilVerificada)
             throw new InvalidOperationException("Configure e valide a recuperação do backup antes de exportar.");
-        var (chave, impressao) = Chaveiro.Abrir();
+        var (chave, envelope) = Chaveiro.Abrir();
         var temporario = Path.Combine(Pasta, ".manual-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -250,7 +250,7 @@ public sealed class BackupPortatilService : IExecutorBackupEncerramento, IAtivac
             var descritor = new DescritorPortatil(1, "GALSAREN-PORTATIL-AES256GCM-V1",
                 new Guid(SHA256.HashData(chave).AsSpan(..16)), Guid.NewGuid(), DateTimeOffset.UtcNow.UtcTicks,
                 ImpressaoBackupPortatil.Calcular(snapshot, false), hash, "Manual");
-            var protecao = new ProtecaoBackupPortatil(chave, impressao);
+            var protecao = new ProtecaoBackupPortatil(chave, envelope);
             protecao.Gravar(snapshot, pacote, descritor);
             // Verification decrypts inside the temporary folder and must return the same
             // descriptor.

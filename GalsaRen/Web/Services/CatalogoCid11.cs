@@ -40,11 +40,11 @@ public sealed class CatalogoCid11 : ICatalogoCid11
 
     public IReadOnlyList<ItemCid11> Pesquisar(string termo, int limite = 40)
     {
-        var busca = Normalizar(termo);
-        if (busca.Length == 0 || limite <= 0) return [];
-        return this.busca
-            .Where(i => i.Codigo.Contains(busca) || i.Titulo.Contains(busca))
-            .OrderBy(i => !i.Codigo.StartsWith(busca))
+        var termoNormalizado = Normalizar(termo);
+        if (termoNormalizado.Length == 0 || limite <= 0) return [];
+        return busca
+            .Where(i => i.Codigo.Contains(termoNormalizado) || i.Titulo.Contains(termoNormalizado))
+            .OrderBy(i => !i.Codigo.StartsWith(termoNormalizado))
             .ThenBy(i => i.Item.Codigo, StringComparer.Ordinal)
             .Select(i => i.Item)
             .Take(limite)

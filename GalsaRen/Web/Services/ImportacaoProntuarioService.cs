@@ -83,13 +83,13 @@ public sealed class ImportacaoProntuarioService(AppDbContext db, IDataProtection
             var datas = Datas.Matches(c.Groups["resto"].Value);
             string? data = null;
             var aviso = "";
-            // With exactly one date, depoisNumero is whatever follows that date in the header. The
+            // With exactly one date, depoisData is whatever follows that date in the header. The
             // check below treats a following digit, T, Z, dot, colon, a +hh:/-hh: offset or a
             // second time as a sign the date was cut short. For example, "2024-05-12T10:00Z" gets
             // the ambiguity warning instead of a date.
-            var depoisNumero = c.Groups["resto"].Value[(datas.Count == 1 ? datas[0].Index + datas[0].Length : 0)..];
+            var depoisData = c.Groups["resto"].Value[(datas.Count == 1 ? datas[0].Index + datas[0].Length : 0)..];
             var horarioAuxiliarDuvidoso = datas.Count == 1 && System.Text.RegularExpressions.Regex.IsMatch(
-                depoisNumero,
+                depoisData,
                 @"^(?:[\dTtZz.:]|[+-]\d{2}:|[ \t]+\d{1,2}:)",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant,
                 TimeSpan.FromSeconds(1));
@@ -105,9 +105,9 @@ public sealed class ImportacaoProntuarioService(AppDbContext db, IDataProtection
         {
             // Numbers that fail to parse count as 0, so with none parseable the absence row
             // becomes 1; the int.MaxValue check stops max + 1 from overflowing.
-            var maximo = blocos.Select(b => int.TryParse(b.Numero, out var n) ? n : 0).ToArray();
-            if (maximo.Max() == int.MaxValue) throw new ImportacaoRevisaoException("A ausência excederia o limite da numeração. Revise os números antes de importar.");
-            blocos.Add(new((maximo.Max() + 1).ToString(CultureInfo.InvariantCulture), "Ausência informada pelo usuário", "Paciente ausente.", DataFormulario(ausencia.Value), "Data de ausência informada: confirme também o registro clínico adicional."));
+            var numeros = blocos.Select(b => int.TryParse(b.Numero, out var n) ? n : 0).ToArray();
+            if (numeros.Max() == int.MaxValue) throw new ImportacaoRevisaoException("A ausência excederia o limite da numeração. Revise os números antes de importar.");
+            blocos.Add(new((numeros.Max() + 1).ToString(CultureInfo.InvariantCulture), "Ausência informada pelo usuário", "Paciente ausente.", DataFormulario(ausencia.Value), "Data de ausência informada: confirme também o registro clínico adicional."));
         }
         var estado = new DocumentoImportacao(Guid.NewGuid().ToString("N"), usuario, paciente.Id, paciente.Nome, texto, Hash(texto), DateTime.UtcNow, blocos);
         var v = new GalsaRen.Web.Models.PreviaImportacaoProntuario { Token = protector.Protect(JsonSerializer.Serialize(estado)) };

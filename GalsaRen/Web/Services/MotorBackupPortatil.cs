@@ -31,7 +31,7 @@ internal sealed class MotorBackupPortatil
     internal ResultadoMotorPortatil Executar(Action<string>falha=null)
     {
         if(!protecao.Disponivel)return new ResultadoMotorPortatil("Bloqueado",true,"Backup automático não ativado: recuperação criptográfica pendente.",0);
-        string sn=null,pk=null,ct=null,st=null;
+        string snapshot=null,pacote=null,catalogoTemporario=null,staging=null;
         try
         {
             ambiente.Conferir();
@@ -44,12 +44,12 @@ internal sealed class MotorBackupPortatil
             catch(IOException){return new ResultadoMotorPortatil("EmAndamento",true,"Uma cópia já está em processamento.",0);}
             using(travaExecucao)
             {
-            st=Path.Combine(ambiente.Automaticos,"staging");OrigemBackupPortatil.Seguro(st);Directory.CreateDirectory(st);
+            staging=Path.Combine(ambiente.Automaticos,"staging");OrigemBackupPortatil.Seguro(staging);Directory.CreateDirectory(staging);
             var existentes=new List<(string Caminho,DescritorPortatil Descritor)>();
             foreach(var arq in Directory.EnumerateFiles(ambiente.Automaticos,"auto-*"+protecao.Extensao))
             {
                 OrigemBackupPortatil.Seguro(arq);
-                var d=protecao.Verificar(arq,st);
+                var d=protecao.Verificar(arq,staging);
                 // A copy counts only if its descriptor is automatic, has this origin and a
                 // non-empty Copia, and matches its own file name. Any other file is neither reused
                 // nor rotated.
@@ -76,48 +76,48 @@ internal sealed class MotorBackupPortatil
                 divergenciaCatalogo=cat==null||cat.Versao!=1||cat.Origem!=ambiente.Origem||cat.Ultima!=melhor.Descritor.Copia||cat.Impressao!=melhor.Descritor.Impressao;
             }
             falha?.Invoke("antes-snapshot");
-            sn=Path.Combine(st,"snapshot-"+Guid.NewGuid().ToString("N")+".db");
+            snapshot=Path.Combine(staging,"snapshot-"+Guid.NewGuid().ToString("N")+".db");
             using(var src=OrigemBackupPortatil.Abrir(ambiente.Banco,SqliteOpenMode.ReadOnly))
-            using(var dst=OrigemBackupPortatil.Abrir(sn,SqliteOpenMode.ReadWriteCreate))
+            using(var dst=OrigemBackupPortatil.Abrir(snapshot,SqliteOpenMode.ReadWriteCreate))
             {
                 src.BackupDatabase(dst);
                 ValidacaoBackupSqlite.Validar(dst,true,null);
             }
             falha?.Invoke("apos-snapshot");
-            var impressao=ImpressaoBackupPortatil.Calcular(sn,true);
+            var impressao=ImpressaoBackupPortatil.Calcular(snapshot,true);
             DescritorPortatil descritor;
             // Equal fingerprints mean nothing changed since the newest copy, so it is reused and
             // no package is written.
             if(melhor.Descritor!=null&&(melhor.Descritor.Impressao==impressao))descritor=melhor.Descritor;
             else
             {
-                string hash;using(var f=File.OpenRead(sn))hash=Convert.ToHexString(SHA256.HashData(f));
+                string hash;using(var f=File.OpenRead(snapshot))hash=Convert.ToHexString(SHA256.HashData(f));
                 var ordem=DateTimeOffset.UtcNow.UtcTicks;
                 // Keeps ordering strictly increasing even if the clock went back. For example,
                 // with now at 100 ticks and the newest copy at 150, ordem becomes 151.
                 if(melhor.Descritor!=null)ordem=Math.Max(ordem,checked(melhor.Descritor.OrdemUtc+1));
                 descritor=new DescritorPortatil(1,protecao.Tipo,ambiente.Origem,Guid.NewGuid(),ordem,impressao,hash,"Automatico");
-                pk=Path.Combine(st,"pacote-"+Guid.NewGuid().ToString("N")+".tmp");
-                protecao.Gravar(sn,pk,descritor);
+                pacote=Path.Combine(staging,"pacote-"+Guid.NewGuid().ToString("N")+".tmp");
+                protecao.Gravar(snapshot,pacote,descritor);
                 // The package is read back and must give exactly the descriptor that was written
                 // before it may be published.
-                if(protecao.Verificar(pk,st)!=descritor)throw new InvalidDataException("Cópia não validada.");
+                if(protecao.Verificar(pacote,staging)!=descritor)throw new InvalidDataException("Cópia não validada.");
                 falha?.Invoke("antes-publicar");
                 // With overwrite set to false, an existing file of the same name makes Move throw
                 // rather than be replaced.
-                File.Move(pk,Path.Combine(ambiente.Automaticos,Nome(descritor.Copia)),false);
+                File.Move(pacote,Path.Combine(ambiente.Automaticos,Nome(descritor.Copia)),false);
                 falha?.Invoke("apos-publicar");
                 existentes.Add((Path.Combine(ambiente.Automaticos,Nome(descritor.Copia)),descritor));
             }
             falha?.Invoke("antes-catalogo");
-            ct=Path.Combine(st,"catalogo-"+Guid.NewGuid().ToString("N")+".tmp");
-            using(var c=new FileStream(ct,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+            catalogoTemporario=Path.Combine(staging,"catalogo-"+Guid.NewGuid().ToString("N")+".tmp");
+            using(var c=new FileStream(catalogoTemporario,FileMode.CreateNew,FileAccess.Write,FileShare.None))
             {
                 // Flush(true) pushes the bytes to disk before the rename replaces the previous
                 // catalogue.
                 JsonSerializer.Serialize(c,new CatalogoPortatil(1,ambiente.Origem,descritor.Copia,impressao));c.Flush(true);
             }
-            OrigemBackupPortatil.Seguro(CatalogoPortatilPath);File.Move(ct,CatalogoPortatilPath,true);
+            OrigemBackupPortatil.Seguro(CatalogoPortatilPath);File.Move(catalogoTemporario,CatalogoPortatilPath,true);
             falha?.Invoke("apos-catalogo");
             falha?.Invoke("antes-rotacao");
             bool rotacaoComAviso=false;
@@ -132,10 +132,10 @@ internal sealed class MotorBackupPortatil
             }
             // With 32 entries and one failed deletion, removidas is 1 and restantes is 31.
             int restantes=existentes.Count-removidas;
-            bool semAltera=melhor.Descritor?.Copia==descritor.Copia;
+            bool semAlteracoes=melhor.Descritor?.Copia==descritor.Copia;
             // A rotation warning takes precedence, then a reused copy with a divergent catalogue,
             // then a reused copy, and otherwise Criado.
-            return new ResultadoMotorPortatil(rotacaoComAviso?"CriadoComAvisoRotacao":semAltera?divergenciaCatalogo?"RecuperadoSemAlteracoes":"SemAlteracoes":"Criado",true,semAltera?"Nenhuma alteração nova; cópia existente conferida.":"Cópia criptografada concluída; proteção: "+protecao.Tipo+".",restantes);
+            return new ResultadoMotorPortatil(rotacaoComAviso?"CriadoComAvisoRotacao":semAlteracoes?divergenciaCatalogo?"RecuperadoSemAlteracoes":"SemAlteracoes":"Criado",true,semAlteracoes?"Nenhuma alteração nova; cópia existente conferida.":"Cópia criptografada concluída; proteção: "+protecao.Tipo+".",restantes);
             }
         }
         catch(Exception ex) when(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException||ex is InvalidOperationException||ex is SqliteException||ex is BackupIncompativelException)
@@ -145,7 +145,7 @@ internal sealed class MotorBackupPortatil
             // Removes the snapshot, package and catalogue temporaries along with any -wal and -shm
             // companions, ignoring deletion errors. A published package has already been moved
             // out, so it is not touched.
-            foreach(var item in new[]{sn,pk,ct})
+            foreach(var item in new[]{snapshot,pacote,catalogoTemporario})
             {
                 if(item==null)continue;
                 foreach(var arq in new[]{item,item+"-wal",item+"-shm"})

@@ -11,9 +11,9 @@ public sealed class AniversariosLoginViewComponent(AniversariosService aniversar
 {
     public async Task<IViewComponentResult> InvokeAsync()
     {
-        var rota = ViewContext.RouteData.Values["controller"]?.ToString();
+        var controlador = ViewContext.RouteData.Values["controller"]?.ToString();
         // Renders nothing unless the TempData flag is set.
-        if (User.Identity?.IsAuthenticated != true || rota is "Acesso" or "Licenca" or "Termos" || !TempData.ContainsKey("AvisarAniversariosLogin"))
+        if (User.Identity?.IsAuthenticated != true || controlador is "Acesso" or "Licenca" or "Termos" || !TempData.ContainsKey("AvisarAniversariosLogin"))
             return Content(string.Empty);
         // Removing the flag before loading keeps the reminder from appearing again on later pages.
         TempData.Remove("AvisarAniversariosLogin");

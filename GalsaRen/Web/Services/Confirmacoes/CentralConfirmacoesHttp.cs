@@ -156,11 +156,11 @@ public sealed class CentralConfirmacoesHttp:IConfirmacoesCentral
    await PrepararCacheAsync(t);
    // For example, ids [5,3,5] become [3,5], and that set is both stored and sent to prepare.
    var normalizados=ids.Distinct().Order().ToArray();
-   var ids_serializados=JsonSerializer.Serialize(normalizados);
+   var idsSerializados=JsonSerializer.Serialize(normalizados);
    // The pending row is keyed by scope, so any earlier operation has to be settled before a new
    // one is added.
    await ReconciliarPendenteAsync(escopo,t);
-   var pendente=new OperacaoAgendaCliente{Escopo=escopo,Operacao=Guid.NewGuid(),Agendamentos=ids_serializados};
+   var pendente=new OperacaoAgendaCliente{Escopo=escopo,Operacao=Guid.NewGuid(),Agendamentos=idsSerializados};
    // The row is committed before prepare is sent. If anything fails from here on, the row survives
    // and later calls reconcile it.
    db.OperacoesAgenda.Add(pendente);await db.SaveChangesAsync(t);

@@ -21,12 +21,12 @@ public sealed class CentralConfirmacoesSimulada:IConfirmacoesCentral{
 /// method holds it for its whole transaction.
 /// </summary>
 private static readonly SemaphoreSlim Trava=new(1,1);
-private ConfirmacoesDbContext db;private EscopoConfirmacoes escopo;private TimeProvider relogio;private readonly IDataProtector telefone;
+private ConfirmacoesDbContext db;private EscopoConfirmacoes escopo;private TimeProvider relogio;private readonly IDataProtector protetorTelefone;
 /// <summary>
 /// The protector's purposes include licence and installation, so a phone protected under one scope
 /// can be unprotected only with the same scope values.
 /// </summary>
-public CentralConfirmacoesSimulada(ConfirmacoesDbContext db,EscopoConfirmacoes escopo,IDataProtectionProvider protecao,TimeProvider relogio){this.db=db;this.escopo=escopo;this.relogio=relogio;telefone=protecao.CreateProtector("GalsaRen.Confirmacoes.Simulacao.Telefone",escopo.Licenca,escopo.Instalacao);}
+public CentralConfirmacoesSimulada(ConfirmacoesDbContext db,EscopoConfirmacoes escopo,IDataProtectionProvider protecao,TimeProvider relogio){this.db=db;this.escopo=escopo;this.relogio=relogio;protetorTelefone=protecao.CreateProtector("GalsaRen.Confirmacoes.Simulacao.Telefone",escopo.Licenca,escopo.Instalacao);}
 private IQueryable<SolicitacaoConfirmacao>Minhas=>db.Solicitacoes.Where(x=>x.Licenca==escopo.Licenca&&x.Instalacao==escopo.Instalacao);
 /// <summary>
 /// The current cycle is the one with the latest ConfirmadoUtc, with Id breaking ties. It is not
@@ -82,7 +82,7 @@ public async Task<ResultadoLoteConfirmacoes>SolicitarAsync(PedidoConfirmacoes pe
  foreach(var m in pedido.Ocorrencias.OrderBy(x=>x.DataHora).ThenBy(x=>x.AgendamentoId)){
   if(!vistas.Add((m.AgendamentoId,m.PacienteId,m.DataHora)))duplicadas++;
   else if(c==null||novas>=franquia.Disponiveis)sem++;
-  else{var n=new SolicitacaoConfirmacao{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,CicloId=c.Id,AgendamentoId=m.AgendamentoId,PacienteId=m.PacienteId,DataHora=m.DataHora,TelefoneProtegido=telefone.Protect(m.Telefone),Estado=EstadoConfirmacao.AguardandoEnvio};db.Solicitacoes.Add(n);Evento(n);novas++;}
+  else{var n=new SolicitacaoConfirmacao{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,CicloId=c.Id,AgendamentoId=m.AgendamentoId,PacienteId=m.PacienteId,DataHora=m.DataHora,TelefoneProtegido=protetorTelefone.Protect(m.Telefone),Estado=EstadoConfirmacao.AguardandoEnvio};db.Solicitacoes.Add(n);Evento(n);novas++;}
  }
  await db.SaveChangesAsync(t);await tx.CommitAsync(t);return new(novas,duplicadas,sem);}finally{Trava.Release();}
 }
@@ -124,7 +124,7 @@ public async Task ProcessarRelatorios23h59Async(ResultadoTransporteSimulado tran
      existente=new RelatorioConfirmacoes{Id=Guid.NewGuid(),Licenca=escopo.Licenca,Instalacao=escopo.Instalacao,DataReferencia=data};
      db.Relatorios.Add(existente);
     }
-    existente.CicloId=c.Id;existente.Unidade=EstadoUnidade.Reservada;existente.Estado=EstadoConfirmacao.AguardandoEnvio;existente.TelefoneProtegido=telefone.Protect(escopo.TelefoneProfissional);
+    existente.CicloId=c.Id;existente.Unidade=EstadoUnidade.Reservada;existente.Estado=EstadoConfirmacao.AguardandoEnvio;existente.TelefoneProtegido=protetorTelefone.Protect(escopo.TelefoneProfissional);
    }
    // A reservation whose cycle is no longer current, or has expired, waits unless a receipt shows
    // it was already sent. In that case the send is reconciled below.
