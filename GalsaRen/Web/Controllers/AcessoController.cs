@@ -142,7 +142,7 @@ public class AcessoController : Controller
         if (IntegracaoF14.Habilitada(
             HttpContext.RequestServices.GetRequiredService<IConfiguration>(),
             HttpContext.RequestServices.GetRequiredService<IHostEnvironment>()))
-            identidade.AddClaim(new Claim("GalsaRen.F14.Credencial", IntegracaoF14.Marca(usuario.SenhaHash)));
+            identidade.AddClaim(new Claim(IntegracaoF14.ClaimCredencial, IntegracaoF14.Marca(usuario.SenhaHash)));
         // Sign-in happens before the licence check, so users with an unusable licence reach the
         // payment or activation pages already authenticated.
         await HttpContext.SignInAsync(

@@ -55,7 +55,7 @@ public partial class CalendarioController(
         ViewBag.HojeAgenda = hojeAgenda;
         var inicioSemana = ObterInicioSemana(inicio ?? hojeAgenda ?? DateTime.Today);
         // The end is exclusive, so a week starting on day D covers D through D+4.
-        var fimSemana = inicioSemana.AddDays(5);
+        var fimSemana = inicioSemana.AddDays(ResumoAgenda.DiasAtendimento);
 
         // There is no lower bound: every slot before the week's end is loaded, including earlier
         // weeks, and ResumoAgenda receives all of them.

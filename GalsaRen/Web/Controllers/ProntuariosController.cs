@@ -515,7 +515,7 @@ public class ProntuariosController : Controller
         // The PDF is rendered in memory and returned as a download named after the reference
         // session number.
         var bytes = documento.GeneratePdf();
-        return File(bytes, "application/pdf", $"Prontuario_{"clinico_confidencial"}_sessao_{sessaoReferencia.NumeroSessao}.pdf");
+        return File(bytes, "application/pdf", $"Prontuario_clinico_confidencial_sessao_{sessaoReferencia.NumeroSessao}.pdf");
     }
 
     /// <summary>

@@ -151,7 +151,7 @@ public sealed class PsicologosController(
         if (licencas.CadastroCentralizado)
         {
             var central = await licencas.CodigoEmailCentralAsync(email, null);
-            return central.Valido ? Json(new { id = Guid.Empty, mensagem = central.Mensagem }) : StatusCode(503, new { erro = central.Mensagem });
+            return central.Valido ? Json(new { id = Guid.Empty, mensagem = central.Mensagem }) : StatusCode(StatusCodes.Status503ServiceUnavailable, new { erro = central.Mensagem });
         }
 
         var codigo = verificacao.GerarCodigo();
@@ -166,7 +166,7 @@ public sealed class PsicologosController(
         catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException)
         {
             cache.Remove(ChaveCodigo(id));
-            return StatusCode(503, new { erro = "Não foi possível enviar o código agora." });
+            return StatusCode(StatusCodes.Status503ServiceUnavailable, new { erro = "Não foi possível enviar o código agora." });
         }
     }
 

@@ -132,7 +132,7 @@ public sealed class TermosUsoMiddleware
             var aceite = await banco.UsuariosAcesso.AsNoTracking()
                 .AnyAsync(x => x.Id == usuarioId &&
                                x.TermosAceitosEm != null &&
-                               x.TermosVersaoAceita == "2026-09-v1");
+                               x.TermosVersaoAceita == TermosUso.VersaoAtual);
 
             if (aceite)
             {

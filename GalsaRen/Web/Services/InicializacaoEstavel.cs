@@ -57,7 +57,7 @@ public static class InicializacaoEstavel
             var remoto = context.Connection.RemoteIpAddress;
             if (remoto is null || !IPAddress.IsLoopback(remoto) ||
                 !CryptographicOperations.FixedTimeEquals(token, recebido))
-            { context.Response.StatusCode = 403; return; }
+            { context.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
             if (estado && HttpMethods.IsGet(context.Request.Method))
             {
                 // The path is made absolute, stripped of its trailing separator and uppercased
