@@ -17,7 +17,7 @@ public static class CalculosMensais
     /// </summary>
     public static TotalCompra ComprarEssencialProgressivo(int quantidade){
         if(quantidade<1||quantidade>QuantidadeMaximaEssencial) throw new ArgumentOutOfRangeException(nameof(quantidade));
-        // o desconto aumenta em um ponto percentual a cada unidade.
+        // O desconto aumenta em um ponto percentual a cada unidade.
         var aliquota=101-quantidade;var total=checked(PrecoEssencialCentavos*quantidade*aliquota+50)/100;return new TotalCompra(PlanoMensal.Essencial,quantidade,PrecoEssencialCentavos,total,VersaoEssencialProgressivo);
     }
     /// <summary>
@@ -99,7 +99,7 @@ public static class CalculosMensais
             var utcTicks=new System.Numerics.BigInteger(proximo.Ticks)-zona.GetUtcOffset(proximo).Ticks;
             if(utcTicks<DateTime.MinValue.Ticks||utcTicks>DateTime.MaxValue.Ticks)throw new ArgumentOutOfRangeException(nameof(quantidade),"Limite mensal UTC nao representavel.");
             var fim=new DateTimeOffset((long)utcTicks,TimeSpan.Zero);
-            // cada mês é um direito próprio e fica ligado à cobrança pelo ID da compra e pela ordem do período.
+            // Cada mês é um direito próprio e fica ligado à cobrança pelo ID da compra e pela ordem do período.
             var material=System.Text.Encoding.UTF8.GetBytes($"{origemPeriodos:N}:{i.ToString(System.Globalization.CultureInfo.InvariantCulture)}");var hash=System.Security.Cryptography.SHA256.HashData(material);var estavel=new Guid(hash.AsSpan(0,16),true);periodos.Add(new PeriodoMensal(estavel,inicio,fim,plano));cursor=proximo;inicio=fim;
         }
         return periodos.AsReadOnly();
@@ -174,7 +174,7 @@ public static class CalculosMensais
         {return new ResultadoUpgrade(SituacaoUpgrade.Revisao,null,total,"LIMITE_MONETARIO");}
         if(total.Numerador>0&&arredondado==0)
         {
-            // frações positivas não somem silenciosamente; exigem uma decisão operacional explícita.
+            // Frações positivas não somem silenciosamente; exigem uma decisão operacional explícita.
             return new ResultadoUpgrade(SituacaoUpgrade.Revisao,null,total,"POSITIVO_ARREDONDADO_A_ZERO");
         }
         // A zero numerator means nothing is owed; otherwise both the rounded cents and the exact
