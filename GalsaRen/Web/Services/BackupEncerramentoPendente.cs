@@ -13,7 +13,7 @@ public sealed record ResultadoBackupSaida(string Estado, string Mensagem)
 }
 
 /// <summary>
-/// Backup portátil depende de recuperação da chave do banco, validada em outra fase.
+/// Backup portátil depende de recuperação da chave do banco.
 /// </summary>
 public sealed class BackupEncerramentoPendente : IExecutorBackupEncerramento
 {

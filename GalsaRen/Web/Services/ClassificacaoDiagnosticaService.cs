@@ -18,7 +18,7 @@ using Microsoft.EntityFrameworkCore;
 namespace GalsaRen.Web.Services;
 
 /// <summary>
-/// Estrutura aditiva desta frente. Nenhuma coluna existente é alterada.
+/// Estrutura aditiva da classificação diagnóstica. Nenhuma coluna existente é alterada.
 /// </summary>
 public static class EstruturaClassificacaoDiagnostica
 {

@@ -10,7 +10,7 @@ using GalsaRen.Contratos.Comercial;
 
 namespace GalsaRen.Web.Services.Comercial;
 
-// F104: modelo puro de apresentação.  Não faz rede, transação, secret,
+// Modelo puro de apresentação.  Não faz rede, transação, secret,
 // pagamento ou sessão.  Valores chegam em centavos e são apenas exibidos.
 public sealed record ApresentacaoF104(bool Habilitada,
     IReadOnlyList<OpcaoPlanoF104> Planos, PlanoMensal Plano, int Quantidade,
@@ -65,7 +65,7 @@ public static class ApresentacaoComercialF104
             EstadoApresentacaoF104.Expirada => "Cotação expirada. Solicite nova cotação antes de pagar.",
             _ => "Não foi possível concluir. Seus direitos anteriores foram preservados."
         };
-        // F104: a apresentação continua neste processo e sem gateway real.
+        // A apresentação continua neste processo e sem gateway real.
         // Nenhum dos estados emite cobrança.
         bool ativo = flags.InterfaceExperimental && flags.AmbienteFicticio;
         // The start comes from the first period and the end from the last, and a null or empty
@@ -95,7 +95,7 @@ public static class ApresentacaoComercialF104
             Mensagem = "Upgrade proporcional de TESTE: preserva o vencimento e os créditos comprovados. Sem geração de cobrança real." };
 }
 
-// F104: acesso de homologação usa Cpf/Chave/IdDispositivo.
+// Acesso de homologação usa Cpf/Chave/IdDispositivo.
 public sealed record AcessoHomologacaoF104(string Cpf, string Chave, string IdDispositivo);
 /// <summary>
 /// Holds only a token and its UTC expiry; nothing here creates or checks it.
