@@ -92,7 +92,7 @@ public sealed class CentralConfirmacoesHttp:IConfirmacoesCentral
   throw new HttpRequestException("Confirmacoes temporariamente indisponiveis. Tente novamente; solicitacoes existentes nao serao duplicadas.");
  }
  public Task<ResultadoLoteConfirmacoes> SolicitarAsync(PedidoConfirmacoes p,CancellationToken t=default)=>SolicitarOficialAsync(p,false,t);
- public async Task<EstadoAgendaConfirmacoes> EstadoAgendaAsync(CancellationToken t=default){await RecuperarAlteracaoAplicadaAsync(t);var estado=await Enviar<EstadoAgendaConfirmacoes>("api/confirmacoes/agenda/estado",null,t);return Referencia(estado);}
+ public async Task<EstadoAgendaConfirmacoes> EstadoAgendaAsync(CancellationToken t=default){await RecuperarAlteracaoAplicadaAsync(t);return Referencia(await Enviar<EstadoAgendaConfirmacoes>("api/confirmacoes/agenda/estado",null,t));}
  public async Task RecuperarAlteracaoAplicadaAsync(CancellationToken t=default)
  {
   // With no database file there cannot be a pending operation, so the method returns without
@@ -131,7 +131,7 @@ public sealed class CentralConfirmacoesHttp:IConfirmacoesCentral
   // any exception leaves it for the next attempt.
   if(estado.Bloqueada||estado.Operacao!=pendente.Operacao)
   {
-   var ids=JsonSerializer.Deserialize<Int32[]>(pendente.Agendamentos)??throw new InvalidOperationException("Pendencia de agenda invalida.");
+   var ids=JsonSerializer.Deserialize<int[]>(pendente.Agendamentos)??throw new InvalidOperationException("Pendencia de agenda invalida.");
   await Enviar<ResultadoInvalidacaoAgenda>("api/confirmacoes/agenda/preparar",new PrepararAlteracaoAgenda(pendente.Operacao,ids),t);
   await Enviar<EstadoAgendaConfirmacoes>("api/confirmacoes/agenda/concluir",new ConcluirAlteracaoAgenda(pendente.Operacao),t);}
   db.OperacoesAgenda.Remove(pendente);await db.SaveChangesAsync(t);
@@ -146,7 +146,7 @@ public sealed class CentralConfirmacoesHttp:IConfirmacoesCentral
   var script=db.Database.GenerateCreateScript().Replace("CREATE TABLE ","CREATE TABLE IF NOT EXISTS ").Replace("CREATE UNIQUE INDEX ","CREATE UNIQUE INDEX IF NOT EXISTS ").Replace("CREATE INDEX ","CREATE INDEX IF NOT EXISTS ");
   await db.Database.ExecuteSqlRawAsync(script,t);
  }
- public async Task<string> AlterarAgendaAsync(Int32[] ids,Func<Task> salvar,CancellationToken t=default)
+ public async Task<string> AlterarAgendaAsync(int[] ids,Func<Task> salvar,CancellationToken t=default)
  {
   var (_,escopo)=await Identidade(t);
   await TravaCache.WaitAsync(t);

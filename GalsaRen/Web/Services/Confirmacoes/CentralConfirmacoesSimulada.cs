@@ -145,8 +145,7 @@ public async Task ProcessarRelatorios23h59Async(ResultadoTransporteSimulado tran
    // Once a receipt exists, the stored summary is kept, so a reconciled send still reports what
    // was actually sent.
    if(await db.Recibos.FindAsync(new object?[]{existente.Id},t)==null){
-    var resumo=new ResumoConfirmacoes(conf,canc,pend);
-    existente.Conteudo=JsonSerializer.Serialize(resumo);
+    existente.Conteudo=JsonSerializer.Serialize(new ResumoConfirmacoes(conf,canc,pend));
    }
    var resultado=await TransporteSimuladoAsync(existente.Id,transporte,t);
    // An uncertain result leaves the report reserved and pending, so the next run retries or
