@@ -4,7 +4,7 @@
  * the file read-only first and use the F14_AmbienteFicticio marker table to tell a test copy from
  * the live file, refusing the wrong kind. NovoTeste and NovoHomologacaoLinux create a new folder,
  * an empty file, the schema and that marker. An instance then hands out new read-write contexts or
- * connections on its one file, and Q and Sql build parameterised commands on a caller's
+ * connections on its one file, and Comando and Sql build parameterised commands on a caller's
  * connection.
  */
 using Microsoft.Data.Sqlite; using Microsoft.EntityFrameworkCore; using GalsaRen.Web.Data;
@@ -84,7 +84,7 @@ internal sealed class BancoRecuperacao
  /// <summary>
  /// The caller disposes the command; a null tx runs it outside any transaction.
  /// </summary>
- internal static SqliteCommand Q(SqliteConnection c,SqliteTransaction? tx,string sql,params(string,object)[] args){var q=c.CreateCommand();q.Transaction=tx;q.CommandText=sql;foreach(var(n,v)in args)q.Parameters.AddWithValue(n,v);return q;}
- internal static void Sql(SqliteConnection c, SqliteTransaction? tx,string sql,params(string,object)[] args){using var q=Q(c,tx,sql,args);q.ExecuteNonQuery();}
+ internal static SqliteCommand Comando(SqliteConnection c,SqliteTransaction? tx,string sql,params(string,object)[] args){var q=c.CreateCommand();q.Transaction=tx;q.CommandText=sql;foreach(var(n,v)in args)q.Parameters.AddWithValue(n,v);return q;}
+ internal static void Sql(SqliteConnection c, SqliteTransaction? tx,string sql,params(string,object)[] args){using var q=Comando(c,tx,sql,args);q.ExecuteNonQuery();}
 }
 internal sealed record ResultadoRecuperacao(bool Concluida,string Mensagem);

@@ -90,7 +90,7 @@ internal sealed class RecuperacaoSenha
     private long Agora(SqliteConnection c, SqliteTransaction tx)
     {
         var agora = relogio.GetUtcNow().UtcTicks;
-        using var q = BancoRecuperacao.Q(c,tx,"SELECT Ultimo FROM F14_Relogio WHERE Id=1");
+        using var q = BancoRecuperacao.Comando(c,tx,"SELECT Ultimo FROM F14_Relogio WHERE Id=1");
         var anterior = q.ExecuteScalar();
         if(anterior != null && agora < Convert.ToInt64(anterior)) throw new InvalidOperationException("Referencia temporal recuada.");
         BancoRecuperacao.Sql(c,tx,"INSERT INTO F14_Relogio VALUES(1,$t) ON CONFLICT(Id) DO UPDATE SET Ultimo=$t",("$t",agora));
@@ -104,7 +104,7 @@ internal sealed class RecuperacaoSenha
     /// </summary>
     private bool Limite(SqliteConnection c, SqliteTransaction tx, string chave, long agora, int max, long intervalo=0)
     {
-        using var q = BancoRecuperacao.Q(c,tx,"SELECT Inicio,Ultimo,Total FROM F14_Limites WHERE Chave=$c",("$c",chave));
+        using var q = BancoRecuperacao.Comando(c,tx,"SELECT Inicio,Ultimo,Total FROM F14_Limites WHERE Chave=$c",("$c",chave));
         long inicio=agora,antes=0; int total=0;
         using(var r=q.ExecuteReader()) if(r.Read()){ inicio=r.GetInt64(0); antes=r.GetInt64(1); total=r.GetInt32(2); }
         if(agora-inicio>=TimeSpan.FromHours(1).Ticks){ inicio=agora; total=0; }
@@ -165,7 +165,7 @@ internal sealed class RecuperacaoSenha
                     // run stopped between preparing and confirming, moves to Incerto and is not
                     // picked up again by this loop.
                     BancoRecuperacao.Sql(c,tx,"UPDATE F14_Desafios SET Estado='Incerto',AtualizadoEm=$a WHERE Estado='Preparado' AND (PreparadoEm IS NULL OR PreparadoEm<=$limite)",("$a",agora),("$limite",agora-TimeSpan.FromMinutes(2).Ticks));
-                    using var q=BancoRecuperacao.Q(c,tx,"SELECT Id,Usuario,EmailHash,Vinculo,Salt,Expira FROM F14_Desafios WHERE Estado='Fila' ORDER BY rowid LIMIT 1");
+                    using var q=BancoRecuperacao.Comando(c,tx,"SELECT Id,Usuario,EmailHash,Vinculo,Salt,Expira FROM F14_Desafios WHERE Estado='Fila' ORDER BY rowid LIMIT 1");
                     string k="",v="",s=""; int usuario=0;long expira=0;
                     using(var r=q.ExecuteReader()) if(r.Read()){id=r.GetString(0);usuario=r.GetInt32(1);k=r.GetString(2);v=r.GetString(3);s=r.GetString(4);expira=r.GetInt64(5);}
                     if(id==null){tx.Commit();break;}
@@ -293,7 +293,7 @@ internal sealed class RecuperacaoSenha
         }
         int usuario=0,tentativas=0;string fin="",eh="",v="",salt="",hash="",estado="";long expira=0;
         // A missing row leaves fin empty, which then fails the Finalidade check.
-        using(var q=BancoRecuperacao.Q(c,tx,"SELECT Finalidade,Usuario,EmailHash,Vinculo,Salt,Hash,Estado,Expira,Tentativas FROM F14_Desafios WHERE Id=$i",("$i",id.ToString("N"))))
+        using(var q=BancoRecuperacao.Comando(c,tx,"SELECT Finalidade,Usuario,EmailHash,Vinculo,Salt,Hash,Estado,Expira,Tentativas FROM F14_Desafios WHERE Id=$i",("$i",id.ToString("N"))))
         using(var r=q.ExecuteReader()) if(r.Read()){fin=r.GetString(0);usuario=r.GetInt32(1);eh=r.GetString(2);v=r.GetString(3);salt=r.GetString(4);hash=r.IsDBNull(5)?"":r.GetString(5);estado=r.GetString(6);expira=r.GetInt64(7);tentativas=r.GetInt32(8);}
         // Only Ativo challenges pass, so Falhou, Incerto, Consumido and Invalidado ones are
         // rejected, as is any challenge after five failed attempts.

@@ -35,13 +35,13 @@ internal static class SchemaF14
         using var c = banco.Abrir(); using var tx = c.BeginTransaction(false);
         // If the marker table has no rows, ExecuteScalar gives null, which also fails the
         // comparison and throws.
-        using(var id=BancoRecuperacao.Q(c,tx,"SELECT Identidade FROM F14_AmbienteFicticio"))
+        using(var id=BancoRecuperacao.Comando(c,tx,"SELECT Identidade FROM F14_AmbienteFicticio"))
             if((string)id.ExecuteScalar()!="F14-TESTE-SEM-DADOS-REAIS") throw new InvalidOperationException("Migração restrita a fixture.");
         // F14_Schema is created first so that its version can be read even on an empty database.
         BancoRecuperacao.Sql(c,tx,"CREATE TABLE IF NOT EXISTS F14_Schema(Versao INTEGER PRIMARY KEY,AplicadaUtc TEXT NOT NULL)");
         // COALESCE turns an empty table into 0. Stored versions 0, 1 or 2 go on, while 3 aborts
         // before anything else is created.
-        using (var max=BancoRecuperacao.Q(c,tx,"SELECT COALESCE(MAX(Versao),0) FROM F14_Schema")) { var v = Convert.ToInt64(max.ExecuteScalar()); if (v > Versao) throw new InvalidOperationException("Schema F14 futuro."); }
+        using (var max=BancoRecuperacao.Comando(c,tx,"SELECT COALESCE(MAX(Versao),0) FROM F14_Schema")) { var v = Convert.ToInt64(max.ExecuteScalar()); if (v > Versao) throw new InvalidOperationException("Schema F14 futuro."); }
         // IF NOT EXISTS leaves an existing table as it is, so a table with wrong columns is caught
         // by Conferir below rather than altered.
         BancoRecuperacao.Sql(c,tx,"CREATE TABLE IF NOT EXISTS F14_Desafios(Id TEXT PRIMARY KEY,Finalidade TEXT NOT NULL,Usuario INTEGER NOT NULL,EmailHash TEXT NOT NULL,Vinculo TEXT NOT NULL,Salt TEXT NOT NULL,Hash TEXT NULL,Estado TEXT NOT NULL,Expira INTEGER NOT NULL,Tentativas INTEGER NOT NULL DEFAULT 0);\n"+
@@ -58,7 +58,7 @@ Conferir(c,tx,"F14_Credenciais",[ ("Usuario","INTEGER"),("Revisao","INTEGER") ])
 foreach(var t in new[]{ ("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limites","Chave"),("F14_Relogio","Id"),("F14_Credenciais","Usuario") })
 {
     var tabela=t.Item1; var esperado=t.Item2;
-    using(var q=BancoRecuperacao.Q(c,tx,$"PRAGMA table_info({tabela})"))
+    using(var q=BancoRecuperacao.Comando(c,tx,$"PRAGMA table_info({tabela})"))
     using(var r=q.ExecuteReader())
     {var pk=new List<string>(); while(r.Read()) if(r.GetInt64(5)>0) pk.Add(r.GetString(1));
     if(pk.Count!=1 || pk[0]!=esperado) throw new InvalidOperationException("Chave de schema F14 incompatível.");}
@@ -88,7 +88,7 @@ foreach(var t in new[]{ ("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limi
     {
         using var tx=c.BeginTransaction();
         // The version must equal Versao exactly, so a database stopped at version 1 is rejected.
-        using(var max=BancoRecuperacao.Q(c,tx,"SELECT COALESCE(MAX(Versao),0) FROM F14_Schema"))
+        using(var max=BancoRecuperacao.Comando(c,tx,"SELECT COALESCE(MAX(Versao),0) FROM F14_Schema"))
             if(Convert.ToInt64(max.ExecuteScalar())!=Versao) throw new InvalidOperationException("Schema F14 não preparado.");
         Conferir(c,tx,"F14_Desafios",[("Id","TEXT"),("Finalidade","TEXT"),("Usuario","INTEGER"),("EmailHash","TEXT"),("Vinculo","TEXT"),("Salt","TEXT"),("Hash","TEXT"),("Estado","TEXT"),("Expira","INTEGER"),("Tentativas","INTEGER"),("PreparadoEm","INTEGER"),("Envios","INTEGER"),("AtualizadoEm","INTEGER")]);
         Conferir(c,tx,"F14_Limites",[("Chave","TEXT"),("Inicio","INTEGER"),("Ultimo","INTEGER"),("Total","INTEGER")]);
@@ -97,7 +97,7 @@ foreach(var t in new[]{ ("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limi
         foreach(var t in new[]{("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limites","Chave"),("F14_Relogio","Id"),("F14_Credenciais","Usuario")})
         {
             var tabela=t.Item1;var esperado=t.Item2;
-            using(var q=BancoRecuperacao.Q(c,tx,$"PRAGMA table_info({tabela})"))
+            using(var q=BancoRecuperacao.Comando(c,tx,$"PRAGMA table_info({tabela})"))
             using(var r=q.ExecuteReader())
             {var pk=new List<string>();while(r.Read())if(r.GetInt64(5)>0)pk.Add(r.GetString(1));
             if(pk.Count!=1 || pk[0]!=esperado) throw new InvalidOperationException("Schema F14 incompatível.");}
@@ -105,7 +105,7 @@ foreach(var t in new[]{ ("F14_Schema","Versao"),("F14_Desafios","Id"),("F14_Limi
     }
     private static Dictionary<string, string> Colunas(SqliteConnection c, SqliteTransaction tx, string tabela)
     {
-        using var q = BancoRecuperacao.Q(c, tx, $"PRAGMA table_info({tabela})");
+        using var q = BancoRecuperacao.Comando(c, tx, $"PRAGMA table_info({tabela})");
         using var r = q.ExecuteReader(); var dados = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         while (r.Read()) dados.Add(r.GetString(1), r.GetString(2));
         return dados;

@@ -49,7 +49,7 @@ public sealed class CadastroVerificacaoService
         if (_ambiente.IsDevelopment()) return;
         // The pepper entry only reports whether a source exists, so the secret itself is never
         // read here.
-        var item = new[]
+        var ausente = new[]
         {
             ("Cadastro:OtpPepper", TemPepperConfigurado() ? "protegido" : null), ("Email:Host", _config["Email:Host"]), ("Email:From", _config["Email:From"]),
             ("WhatsApp:AccessToken", _config["WhatsApp:AccessToken"]), ("WhatsApp:PhoneNumberId", _config["WhatsApp:PhoneNumberId"]),
@@ -57,7 +57,7 @@ public sealed class CadastroVerificacaoService
         }.FirstOrDefault(item => string.IsNullOrWhiteSpace(item.Item2));
         // When nothing is blank, FirstOrDefault yields the default tuple with both parts null, so
         // only a real match throws and names its key.
-        if (item.Item1 is not null || item.Item2 is not null) throw new InvalidOperationException($"O cadastro com verificação precisa da configuração {item.Item1}.");
+        if (ausente.Item1 is not null || ausente.Item2 is not null) throw new InvalidOperationException($"O cadastro com verificação precisa da configuração {ausente.Item1}.");
     }
 
     /// <summary>
